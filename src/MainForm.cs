@@ -4,7 +4,7 @@ namespace ZipClean;
 
 public sealed class MainForm : Form
 {
-    private static readonly string[] ArchiveExts =
+    internal static readonly string[] ArchiveExts =
         { ".7z", ".zip", ".zipx", ".rar", ".tar", ".gz", ".tgz", ".bz2", ".tbz", ".tbz2", ".xz", ".txz",
           ".lzma", ".z", ".cab", ".iso", ".wim", ".arj", ".lzh", ".001", ".r01" };
 
@@ -170,7 +170,7 @@ public sealed class MainForm : Form
                 Height = 70,
                 Top = 2,                 // 工具栏高 74, Top=2 让 70 高按钮垂直居中
             };
-            b.Fit(horizPad: 14, vertPad: 6);
+            b.Fit(padX: 14, gap: 6);
             if (click != null) b.Click += click;
             _toolbar.Controls.Add(b);
             _buttons.Add(b);
@@ -194,7 +194,7 @@ public sealed class MainForm : Form
             Text = "更多", Icon = Glyph.Dots, Kind = BtnKind.Ghost, Tile = true, Tint = Theme.G_Slate,
             Height = 70, Top = 2, Left = x,
         };
-        more.Fit(horizPad: 14, vertPad: 6);
+        more.Fit(padX: 14, gap: 6);
         more.Click += (_, _) => _moreMenu?.Show(more, 0, more.Height + 2);
         _toolbar.Controls.Add(more);
         _buttons.Add(more);
@@ -298,7 +298,7 @@ public sealed class MainForm : Form
                 _pathHost.Controls.Add(new Label { Text = "›", Width = 14, Height = 26,
                     ForeColor = Theme.Light, TextAlign = ContentAlignment.MiddleCenter, Margin = new Padding(0), BackColor = Color.Transparent });
             var b = new FlatButton { Text = label, Kind = BtnKind.Ghost, Height = 26, Margin = new Padding(0) };
-            b.Fit(horizPad: 9, vertPad: 6);
+            b.Fit(padX: 9, gap: 6);
             if (isLast) b.Selected = true;
             var target = path;
             if (!isLast) b.Click += (_, _) => NavigateTo(target, push: true);
@@ -928,7 +928,7 @@ public sealed class MainForm : Form
     private void CreateArchive()
     {
         if (_busy) return;
-        if (!Environment.UserInteractive) { CliTrace.Log("CreateArchive: NOT interactive -> skip"); _status.Text = "当前会话不能弹出界面。"; return; }
+        if (!Session.Interactive) { CliTrace.Log("CreateArchive: NOT interactive -> skip"); _status.Text = "当前会话不能弹出界面。"; return; }
         if (_pending.Count == 0) { MessageBox.Show(this, "先添加或选中文件。", "提示"); return; }
 
         string first = _pending[0];

@@ -15,7 +15,7 @@ public static class Ops
     {
         // Unattended runs compress without any window; any exception counts as failure, and the
         // half-written archive is left in place.
-        if (!Environment.UserInteractive)
+        if (!Session.Interactive)
         {
             try { return SevenZipEngine.CompressAsync(inputs, outArchive, opt).GetAwaiter().GetResult().Ok; }
             catch { return false; }
@@ -96,7 +96,7 @@ public static class Ops
         // ask again.
         var ao = ResolveOverwrite(owner, archive, outDir, password);
         if (ao == "cancel") return false;
-        if (!Environment.UserInteractive)
+        if (!Session.Interactive)
         {
             try { return SevenZipEngine.ExtractAsync(archive, outDir, password, null, default, null, ao).GetAwaiter().GetResult().Ok; }
             catch { return false; }
@@ -161,7 +161,7 @@ public static class Ops
         if (mode == 3) return AutoRenameArchive(outArchive);     // 全部重命名
         // Unattended runs in mode 0 overwrite rather than block on a dialog that nobody will
         // answer.
-        if (!Environment.UserInteractive) return outArchive;     // 无人值守 → 不弹窗死等, 直接压
+        if (!Session.Interactive) return outArchive;     // 无人值守 → 不弹窗死等, 直接压
         var r = MessageBox.Show(owner,
             "输出文件「" + Path.GetFileName(outArchive) + "」已存在。\n\n[是] 覆盖    [否] 保存为新名称    [取消] 停止",
             "遇到同名文件 - 七亿压缩",
@@ -199,7 +199,7 @@ public static class Ops
             case 0: break;
             default: return "-aoa";
         }
-        if (!Environment.UserInteractive) return "-aoa";
+        if (!Session.Interactive) return "-aoa";
         int collisions;
         // Listing opens the archive, so an encrypted header or a read error falls back to
         // overwrite instead of failing the extract.

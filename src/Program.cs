@@ -274,7 +274,7 @@ internal static class Program
     private static void RunShred(CliRequest agg)
     {
         // Shredding requires a confirmation dialog, which a non-interactive session cannot show.
-        if (!Environment.UserInteractive) return; // 绝不在服务/无头场景下无确认地粉碎
+        if (!Session.Interactive) return; // 绝不在服务/无头场景下无确认地粉碎
         var paths = agg.Paths.Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
         // Every round, including late arrivals, gets its own confirmation; declining any round
         // stops all further shredding.

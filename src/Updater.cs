@@ -18,7 +18,7 @@ public sealed class UpdateInfo
 
 public static class Updater
 {
-    public const string Base = "https://updates.example/dl";  // 更新站
+    public static readonly string Base = Environment.GetEnvironmentVariable("ZC_UPDATE_BASE") is { Length: > 0 } b ? b : "https://updates.example/dl";  // 更新站, ZC_UPDATE_BASE 可改
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>当前运行版本 (取程序集版本)。</summary>
@@ -73,8 +73,8 @@ public static class Updater
         using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? -1L;
-        await using var s = await resp.Content.ReadAsStreamAsync();
-        await using var f = System.IO.File.Create(dest);
+        using var s = await resp.Content.ReadAsStreamAsync();
+        using var f = System.IO.File.Create(dest);
         var buf = new byte[65536]; long read = 0; int n;
         while ((n = await s.ReadAsync(buf)) > 0)
         {

@@ -1,0 +1,156 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO.Pipes;
+
+namespace ZipClean;
+
+/// <summary>
+/// 资源管理器对多选的每一项各起一个进程。同一模式第一个起来的当主进程: 占住锁文件, 开命名管道,
+/// 短暂收集其它进程递过来的路径后合成一个请求; 其余进程把路径递给它就退出。
+/// Mono 下命名 Mutex 不跨进程、同名管道服务端可重复创建, 所以选主靠原子建锁文件, 有没有主进程靠连一下管道。
+/// </summary>
+public static class SingleInstance
+{
+    /// <summary>Collect 返回之后才到的路径 (在管道线程上触发)。</summary>
+    public static event Action<string>? LateArrival;
+
+    private static readonly object Gate = new();
+    private static readonly List<string> Gathered = new();
+    private static readonly ConcurrentQueue<string> Late = new();
+    private static readonly SemaphoreSlim LateSignal = new(0);
+    private static bool _collecting;
+    private static DateTime _lastArrival;
+    private static FileStream? _lock;
+
+    /// <summary>主进程返回合并后的请求; 已交给主进程的返回 null。</summary>
+    public static CliRequest? Collect(CliRequest req)
+    {
+        string name = "7eZip-" + req.Mode + "-" + Environment.UserName;
+        string lockPath = Path.Combine(Path.GetTempPath(), name + ".lock");
+        var giveUp = DateTime.UtcNow.AddSeconds(8);
+        while (true)
+        {
+            if (TrySend(name, req.Paths)) return null;
+            if (TryClaim(lockPath)) break;
+            // 主进程一直连不上 (卡死/已退出未清锁): 自己干, 不丢任务
+            if (DateTime.UtcNow > giveUp) return req;
+            Thread.Sleep(60);
+        }
+
+        lock (Gate) { _collecting = true; _lastArrival = DateTime.UtcNow; }
+        new Thread(() => Serve(name)) { IsBackground = true }.Start();
+        // 收集: 最后一个到达后安静 800 ms 即结束, 最多 3 s
+        var start = DateTime.UtcNow;
+        while (true)
+        {
+            Thread.Sleep(50);
+            lock (Gate)
+            {
+                var now = DateTime.UtcNow;
+                if ((now - _lastArrival).TotalMilliseconds >= 800 || (now - start).TotalSeconds >= 3)
+                {
+                    _collecting = false;
+                    var all = req.Paths.Concat(Gathered).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                    return new CliRequest { Mode = req.Mode, Paths = all };
+                }
+            }
+        }
+    }
+
+    /// <summary>等最多 ms 毫秒, 取走迟到的路径; 没有就是空表。</summary>
+    public static List<string> DrainLate(int ms)
+    {
+        var res = new List<string>();
+        if (!LateSignal.Wait(ms)) return res;
+        // 同一批的其它路径通常紧跟着到, 稍等一下一起拿
+        Thread.Sleep(150);
+        while (LateSignal.Wait(0)) { }
+        while (Late.TryDequeue(out var p)) res.Add(p);
+        return res;
+    }
+
+    private static bool TrySend(string name, List<string> paths)
+    {
+        try
+        {
+            using var c = new NamedPipeClientStream(".", name, PipeDirection.Out);
+            c.Connect(200);
+            using var w = new StreamWriter(c, new System.Text.UTF8Encoding(false));
+            foreach (var p in paths) w.WriteLine(p);
+            w.Flush();
+            return true;
+        }
+        catch { return false; }
+    }
+
+    /// <summary>原子地建锁文件 (写入自己的 PID); 锁主已不在时清掉重来。</summary>
+    private static bool TryClaim(string lockPath)
+    {
+        try
+        {
+            var fs = new FileStream(lockPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete, 64, FileOptions.DeleteOnClose);
+            var pid = System.Text.Encoding.ASCII.GetBytes(Process.GetCurrentProcess().Id.ToString());
+            fs.Write(pid, 0, pid.Length);
+            fs.Flush();
+            _lock = fs;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _lock?.Dispose(); File.Delete(lockPath); } catch { } };
+            return true;
+        }
+        catch (IOException)
+        {
+            try
+            {
+                string text = File.ReadAllText(lockPath).Trim();
+                bool alive;
+                if (int.TryParse(text, out int pid))
+                {
+                    try { alive = !Process.GetProcessById(pid).HasExited; } catch { alive = false; }
+                }
+                else alive = DateTime.UtcNow - File.GetLastWriteTimeUtc(lockPath) < TimeSpan.FromSeconds(5); // 刚建还没写 PID
+                if (!alive) File.Delete(lockPath);
+            }
+            catch { }
+            return false;
+        }
+        catch { return false; }
+    }
+
+    private static void Serve(string name)
+    {
+        while (true)
+        {
+            NamedPipeServerStream server;
+            try
+            {
+                server = new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
+                server.WaitForConnection();
+            }
+            catch { Thread.Sleep(100); continue; }
+            Task.Run(() =>
+            {
+                try
+                {
+                    using (server)
+                    using (var r = new StreamReader(server, System.Text.Encoding.UTF8))
+                    {
+                        string? line;
+                        while ((line = r.ReadLine()) != null)
+                            if (line.Trim().Length > 0) Arrive(line.Trim());
+                    }
+                }
+                catch { }
+            });
+        }
+    }
+
+    private static void Arrive(string path)
+    {
+        lock (Gate)
+        {
+            if (_collecting) { Gathered.Add(path); _lastArrival = DateTime.UtcNow; return; }
+        }
+        Late.Enqueue(path);
+        LateSignal.Release();
+        try { LateArrival?.Invoke(path); } catch { }
+    }
+}
