@@ -71,7 +71,7 @@ public static class SevenZipEngine
     /// <summary>技术列表 (l -slt) → 条目; 失败抛 OperationFailed (引擎原话, 含 password 时调用方会要密码)。</summary>
     public static async Task<List<ArchiveEntry>> ListAsync(string archive, string? password)
     {
-        var res = await RunAsync(new List<string> { "l", "-slt", "-ba", "-p" + (password ?? ""), "--", archive }, null, default, null);
+        var res = await RunAsync(new List<string> { "l", "-slt", "-ba", "-p" + (password ?? ""), "--", archive }, null, default, null).ConfigureAwait(false);
         if (!res.Ok) throw new OperationFailed(Ops.Trim(res.Combined));
         var list = new List<ArchiveEntry>();
         var block = new Dictionary<string, string>();
@@ -124,7 +124,7 @@ public static class SevenZipEngine
                 ArchiveFormat.SevenZip => "7z", ArchiveFormat.Tar => "tar", ArchiveFormat.Gz => "gzip",
                 ArchiveFormat.Bz2 => "bzip2", ArchiveFormat.Xz => "xz", _ => "zip",
             };
-            return await RunAsync(AddArgs(type, outArchive, full, options, true), progress, ct, controller);
+            return await RunAsync(AddArgs(type, outArchive, full, options, true), progress, ct, controller).ConfigureAwait(false);
         }
 
         // 第一步: tar 包放临时目录, 名字取输出名去掉最后一个扩展名 (a.tar.gz → a.tar)
@@ -134,10 +134,10 @@ public static class SevenZipEngine
         if (!tar.EndsWith(".tar", StringComparison.OrdinalIgnoreCase)) tar += ".tar";
         try
         {
-            var step1 = await RunAsync(AddArgs("tar", tar, full, options, false), progress == null ? null : p => progress(p / 2), ct, controller);
+            var step1 = await RunAsync(AddArgs("tar", tar, full, options, false), progress == null ? null : p => progress(p / 2), ct, controller).ConfigureAwait(false);
             if (!step1.Ok || controller?.CancelRequested == true) return step1;
             return await RunAsync(AddArgs(outer, outArchive, new List<string> { tar }, options, true),
-                progress == null ? null : p => progress(50 + p / 2), ct, controller);
+                progress == null ? null : p => progress(50 + p / 2), ct, controller).ConfigureAwait(false);
         }
         finally { try { Directory.Delete(tmpDir, true); } catch { } }
     }
@@ -181,6 +181,7 @@ public static class SevenZipEngine
     /// <summary>
     /// 跑一次引擎。输出按 UTF-8 读; 进度 (退格分隔的 "NN%") 从标准输出摘出来,
     /// 经调用方的同步上下文回调; 取消时结束进程。标准输入立即关闭, 引擎不会停在问密码上。
+    /// 内部不回到调用方上下文 (ConfigureAwait(false)), 所以 UI 线程上 GetResult() 同步等也不会死锁。
     /// </summary>
     static async Task<EngineResult> RunAsync(List<string> args, Action<int>? progress, CancellationToken ct, JobController? controller)
     {
@@ -231,6 +232,6 @@ public static class SevenZipEngine
             outText.Append(seg);
             proc.WaitForExit();
             return new EngineResult { ExitCode = proc.ExitCode, StdOut = outText.ToString(), StdErr = errTask.Result };
-        });
+        }).ConfigureAwait(false);
     }
 }

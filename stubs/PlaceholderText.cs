@@ -1,5 +1,5 @@
 // Stand-in for TextBox.PlaceholderText (.NET Core 3.0+), which net48 lacks and Polyfill does not supply.
-// On Windows it sets the cue banner (EM_SETCUEBANNER); elsewhere a grey label inside the box shows the
+// On Windows it sets the cue banner (EM_SETCUEBANNER); elsewhere a grey label laid over the box shows the
 // hint while the box is empty.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -29,13 +29,20 @@ public static class PlaceholderTextExtensions
                 }
                 var hint = Hints.GetValue(tb, t =>
                 {
-                    var l = new Label { AutoSize = false, Cursor = Cursors.IBeam, BackColor = Color.Transparent, Location = new Point(1, 1) };
+                    // 作为兄弟控件盖在文本框上 (Mono 不画文本框的子控件)
+                    var l = new Label { AutoSize = false, Cursor = Cursors.IBeam, Padding = new Padding(2, 0, 0, 0), TextAlign = ContentAlignment.MiddleLeft };
                     l.Click += (_, _) => t.Focus();
-                    void Sync() { l.ForeColor = SystemColors.GrayText; l.Font = t.Font; l.Size = new Size(Math.Max(1, t.ClientSize.Width - 2), Math.Max(1, t.ClientSize.Height - 2)); l.Visible = t.TextLength == 0; }
-                    t.TextChanged += (_, _) => Sync();
-                    t.Resize += (_, _) => Sync();
-                    t.FontChanged += (_, _) => Sync();
-                    t.Controls.Add(l);
+                    void Sync()
+                    {
+                        if (t.Parent != null && l.Parent != t.Parent) { l.Parent?.Controls.Remove(l); t.Parent.Controls.Add(l); }
+                        l.Bounds = new Rectangle(t.Left + 2, t.Top + 2, Math.Max(1, t.Width - 4), Math.Max(1, t.Height - 4));
+                        l.Font = t.Font; l.ForeColor = SystemColors.GrayText; l.BackColor = t.BackColor;
+                        l.Visible = t.TextLength == 0;
+                        if (t.TextLength == 0) l.BringToFront();
+                    }
+                    foreach (var ev in new Action<EventHandler>[] { h => t.TextChanged += h, h => t.ParentChanged += h, h => t.LocationChanged += h,
+                                 h => t.SizeChanged += h, h => t.BackColorChanged += h })
+                        ev((_, _) => Sync());
                     Sync();
                     return l;
                 });
