@@ -65,15 +65,17 @@ public static class CtxMenu
     public static List<CtxItem> Enumerate()
     {
         var items = new List<CtxItem>();
+        // 先取完位置再开键: Mono 的注册表模拟里同一路径的键关掉一个, 别的句柄也跟着失效
+        var hosts = Hosts();
         using var hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(@"Software\Classes");
         using var hklmAll = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"Software\Classes");
         // Each hive is scanned separately, so the same verb can show up twice: once at the user
         // level and once at the machine level.
         foreach (bool machine in new[] { false, true })
-        using (var classes = RegistryKey.OpenBaseKey(machine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(@"Software\Classes"))
         {
+            var classes = machine ? hklmAll : hkcu;
             if (classes is null) continue;
-            foreach (var (rel, label) in Hosts())
+            foreach (var (rel, label) in hosts)
             {
                 if (classes.OpenSubKey(rel) is null) continue;
                 ScanVerbs(classes, hkcu, rel, label, machine, items);
@@ -179,6 +181,7 @@ public static class CtxMenu
         try
         {
             string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (win.Length == 0) return false;   // 没有 Windows 目录 (Mono) 时不能拿空前缀去比
             string full = Path.GetFullPath(path.Trim().Trim('"'));
             // A separator is appended so a sibling folder such as C:\WindowsApps does not pass as
             // under C:\Windows.
@@ -375,11 +378,12 @@ public static class CtxMenu
             if (k is null) return;
             foreach (string name in k.GetSubKeyNames()) if (Match(k, name)) res.Add(host + @"\shellex\ContextMenuHandlers\" + name);
         }
+        var hosts = Hosts();
         foreach (bool machine in new[] { false, true })
         using (var classes = RegistryKey.OpenBaseKey(machine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(@"Software\Classes"))
         {
             if (classes is null) continue;
-            foreach (var (rel, _) in Hosts()) ScanHost(classes, rel);
+            foreach (var (rel, _) in hosts) ScanHost(classes, rel);
             using var clsidHk = classes.OpenSubKey("CLSID");
             if (clsidHk is not null) foreach (string h in clsidHk.GetSubKeyNames()) ScanHost(classes, @"CLSID\" + h);
         }
