@@ -1,0 +1,83 @@
+namespace ZipClean.Tests;
+
+public class MainWindowTests
+{
+    public MainWindowTests() => Sandbox.Init();
+
+    [Fact]
+    public void BrowsesFoldersWithHistorySearchAndUp()
+    {
+        string dir = Sandbox.TempDir();
+        Directory.CreateDirectory(Path.Combine(dir, "sub"));
+        Sandbox.Write(Path.Combine(dir, "a.txt"), "a");
+        Sandbox.Write(Path.Combine(dir, "b.zip"), "b");
+        using var f = new MainForm(null);
+        f.Show(); Application.DoEvents();
+        var list = Sandbox.Field<ListView>(f, "_list");
+        Assert.Equal(8, Sandbox.Field<List<FlatButton>>(f, "_buttons").Count);   // seven tools + 更多
+
+        Sandbox.Call(f, "NavigateTo", dir, true);
+        var names = list.Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
+        Assert.Equal("sub", names[0]);   // folders first
+        Assert.Equal(new[] { "a.txt", "b.zip" }, names.Skip(1).OrderBy(n => n));
+        Assert.Equal("压缩文件", list.Items.Cast<ListViewItem>().First(i => i.Text == "b.zip").SubItems[2].Text);
+        Assert.Contains("3 项", Sandbox.Field<Label>(f, "_status").Text);
+
+        Sandbox.Field<SearchBox>(f, "_search").Inner.Text = "a.t";
+        Assert.Equal(new[] { "a.txt" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+        Sandbox.Field<SearchBox>(f, "_search").Inner.Text = "";
+
+        list.Items[0].Selected = true;
+        Sandbox.Call(f, "OnItemActivate", null, EventArgs.Empty);   // double-click the folder
+        Assert.Equal(Path.Combine(dir, "sub"), Sandbox.Field<string>(f, "_browsePath"));
+        Sandbox.Call(f, "Go", -1);
+        Assert.Equal(dir, Sandbox.Field<string>(f, "_browsePath"));
+        Sandbox.Call(f, "GoUp");
+        Assert.Equal(Path.GetDirectoryName(dir), Sandbox.Field<string>(f, "_browsePath"));
+        f.Close();
+    }
+
+    [Fact]
+    public void WindowBoundsAreSavedOnCloseAndRestored()
+    {
+        var f = new MainForm(null);
+        f.Show(); Application.DoEvents();
+        f.SetBounds(120, 80, 1000, 700);
+        f.Close(); Application.DoEvents();
+        AppConfig.Load();
+        using var g = new MainForm(null);
+        Assert.Equal(new Rectangle(120, 80, 1000, 700), g.Bounds);
+    }
+
+    [Fact]
+    public void SettingsAreSavedAndReadBack()
+    {
+        AppConfig.OpenFolderAfterExtract = true;
+        AppConfig.OverwriteMode = 3;
+        AppConfig.AutoCheckUpdate = false;
+        AppConfig.Save();
+        AppConfig.OpenFolderAfterExtract = false; AppConfig.OverwriteMode = 0; AppConfig.AutoCheckUpdate = true;
+        AppConfig.Load();
+        using var s = new SettingsForm();
+        Assert.True(s.OpenAfter);
+        Assert.Equal(3, s.OverwriteMode);
+        Assert.False(s.CheckUpdate);
+        AppConfig.OverwriteMode = 0; AppConfig.AutoCheckUpdate = true; AppConfig.Save();
+    }
+
+    [Fact]
+    public void HashFormComputesAndComparesPastedHashes()
+    {
+        string file = Sandbox.Write(Path.Combine(Sandbox.TempDir(), "h.txt"), "hello\n");
+        using var h = new HashForm(file);
+        h.Show();
+        Sandbox.Pump((Task)Sandbox.Call(h, "ComputeAsync")!);
+        Assert.Equal("b1946ac92492d2347c6235b4d2611184", Sandbox.Field<TextBox>(h, "_md5").Text);
+        Assert.Equal("5891b5b522d5df086d0ff0b110fbd9d21bb4fc7163af34d08286a2e846f6be03", Sandbox.Field<TextBox>(h, "_sha256").Text);
+        var paste = Sandbox.Field<TextBox>(h, "_paste");
+        paste.Text = "B1946AC9-2492D234-7C6235B4-D2611184";
+        Assert.StartsWith("✔", Sandbox.Field<Label>(h, "_match").Text);
+        paste.Text = "0000";
+        Assert.StartsWith("✘", Sandbox.Field<Label>(h, "_match").Text);
+    }
+}

@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZipClean.Tests;
+
+/// <summary>Shared helpers: temp folders, the machine-level registry redirected, the program started as a process.</summary>
+internal static class Sandbox
+{
+    public static readonly int UpdatePort;
+    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+    static Sandbox()
+    {
+        // HKLM of Mono's registry goes to a folder of our own; HKCU follows HOME, which tests/run.sh points at a temp folder.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TempDir());
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        UpdatePort = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        Environment.SetEnvironmentVariable("ZC_UPDATE_BASE", $"http://127.0.0.1:{UpdatePort}");
+        Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+    }
+
+    public static void Init() { }
+
+    public static string TempDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "7ez-test-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    public static string Write(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    public static object? Call(object target, string name, params object?[] args)
+    {
+        var t = target as Type ?? target.GetType();
+        var m = t.GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
+        return m.Invoke(target is Type ? null : target, args);
+    }
+
+    public static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, Any)!.GetValue(target)!;
+
+    /// <summary>Starts the program itself (under mono where that is the runtime) with these arguments.</summary>
+    public static Process Start(params string[] args)
+    {
+        string exe = typeof(Program).Assembly.Location;
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var psi = new ProcessStartInfo(mono ? "mono" : exe) { UseShellExecute = false, RedirectStandardOutput = true };
+        if (mono) psi.ArgumentList.Add(exe);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return Process.Start(psi)!;
+    }
+
+    /// <summary>Waits for a task while pumping the window messages its continuations are posted to.</summary>
+    public static T Pump<T>(Task<T> task)
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (!task.IsCompleted && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+        return task.GetAwaiter().GetResult();
+    }
+
+    public static void Pump(Task task) => Pump(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+
+    public static string Run(params string[] args)
+    {
+        using var p = Start(args);
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(60000), "program did not exit");
+        return output;
+    }
+}
