@@ -77,15 +77,17 @@ public static class SevenZipEngine
         var block = new Dictionary<string, string>();
         void Flush()
         {
-            if (block.TryGetValue("Path", out var path))
+            // bz2 / xz 不存文件名: 条目名取压缩包名去掉扩展名 (a.tar.xz → a.tar)
+            if (block.Count > 0)
             {
+                string path = block.TryGetValue("Path", out var p0) ? p0 : Path.GetFileNameWithoutExtension(archive);
                 string V(string k) => block.TryGetValue(k, out var v) ? v : "";
                 string modified = V("Modified");
                 list.Add(new ArchiveEntry
                 {
                     Path = path,
                     Size = long.TryParse(V("Size"), out var s) ? s : 0,
-                    Packed = long.TryParse(V("Packed Size"), out var p) ? p : 0,
+                    Packed = long.TryParse(V("Packed Size"), out var pk) ? pk : 0,
                     IsDir = V("Folder") == "+" || V("Attributes").StartsWith("D"),
                     Encrypted = V("Encrypted") == "+",
                     Modified = modified.Length > 16 ? modified[..16] : modified,

@@ -80,4 +80,17 @@ public class MainWindowTests
         paste.Text = "0000";
         Assert.StartsWith("✘", Sandbox.Field<Label>(h, "_match").Text);
     }
+
+    [Fact]
+    public void CompressWithProgressWindowDeletesSourcesWhenSetTo()
+    {
+        string dir = Sandbox.TempDir();
+        string src = Sandbox.Write(Path.Combine(dir, "src", "f.txt"), "data");
+        string zip = Path.Combine(dir, "out.zip");
+        AppConfig.DeleteSourceAfterCompress = true;
+        try { Assert.True(Ops.RunCompress(null!, new List<string> { Path.GetDirectoryName(src)! }, zip, new CompressOptions(), "正在压缩")); }
+        finally { AppConfig.DeleteSourceAfterCompress = false; }
+        Assert.Contains(SevenZipEngine.ListAsync(zip, null).Result, e => e.Path.Replace('\\', '/') == "src/f.txt");
+        Assert.False(Directory.Exists(Path.GetDirectoryName(src)));
+    }
 }
