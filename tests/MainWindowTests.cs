@@ -62,7 +62,7 @@ public class MainWindowTests
         Assert.True(s.OpenAfter);
         Assert.Equal(3, s.OverwriteMode);
         Assert.False(s.CheckUpdate);
-        AppConfig.OverwriteMode = 0; AppConfig.AutoCheckUpdate = true; AppConfig.Save();
+        AppConfig.OpenFolderAfterExtract = false; AppConfig.OverwriteMode = 0; AppConfig.AutoCheckUpdate = true; AppConfig.Save();
     }
 
     [Fact]

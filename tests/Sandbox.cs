@@ -21,6 +21,8 @@ internal static class Sandbox
         UpdatePort = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         Environment.SetEnvironmentVariable("ZC_UPDATE_BASE", $"http://127.0.0.1:{UpdatePort}");
         Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+        // Windows Forms binds to the display once; tests that hide DISPLAY later must find it bound.
+        using (new Form()) { }
     }
 
     public static void Init() { }
