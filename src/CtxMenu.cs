@@ -366,17 +366,20 @@ public static class CtxMenu
     {
         var res = new List<string>();
         string want = clsid.Trim();
-        bool Match(RegistryKey hs, string name)
+        bool Match(RegistryKey hs, string name, string rel)
         {
             // 处理程序名本身就是该 CLSID 时不必读值
             if (name.Equals(want, StringComparison.OrdinalIgnoreCase)) return true;
-            return ((hs.OpenSubKey(name)?.GetValue(null) as string)?.Trim() ?? "").Equals(want, StringComparison.OrdinalIgnoreCase);
+            string v = (hs.OpenSubKey(name)?.GetValue(null) as string)?.Trim() ?? "";
+            // 已被我们写成空白的登记处, 按备份里的原值认, 打开时才还原得到
+            if (v.Length == 0) using (var b = Registry.CurrentUser.OpenSubKey(BackupRoot + "\\" + Hash(rel))) v = (b?.GetValue("orig") as string)?.Trim() ?? "";
+            return v.Equals(want, StringComparison.OrdinalIgnoreCase);
         }
         void ScanHost(RegistryKey classes, string host)
         {
             using var k = classes.OpenSubKey(host + @"\shellex\ContextMenuHandlers");
             if (k is null) return;
-            foreach (string name in k.GetSubKeyNames()) if (Match(k, name)) res.Add(host + @"\shellex\ContextMenuHandlers\" + name);
+            foreach (string name in k.GetSubKeyNames()) if (Match(k, name, host + @"\shellex\ContextMenuHandlers\" + name)) res.Add(host + @"\shellex\ContextMenuHandlers\" + name);
         }
         var hosts = Hosts();
         foreach (bool machine in new[] { false, true })

@@ -1,0 +1,139 @@
+using Microsoft.Win32;
+
+namespace ZipClean.Tests;
+
+/// <summary>Shell integration against Mono's registry (HKCU under the test HOME, HKLM under MONO_REGISTRY_PATH).</summary>
+public class ShellTests
+{
+    public ShellTests() => Sandbox.Init();
+
+    static object? Value(RegistryKey root, string key, string? name = null)
+    {
+        using var k = root.OpenSubKey(key);
+        return k?.GetValue(name);
+    }
+
+    static void Set(RegistryKey root, string key, string? value, string? name = null)
+    {
+        using var k = root.CreateSubKey(key);
+        k.SetValue(name, value ?? "");
+    }
+
+    [Fact]
+    public void RegisterWritesMenuAndAssociationAndUnregisterRemovesThem()
+    {
+        Assert.True(ShellMenu.Apply(true) && Assoc.Apply(true));
+        Assert.True(ContextMenuQuery.IsInstalled());
+        Assert.EndsWith("--add \"%1\"", (string)Value(Registry.CurrentUser, @"Software\Classes\*\shell\ZipClean\shell\01add\command")!);
+        Assert.EndsWith("--quick \"%1\"", (string)Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\ZipClean\shell\02quick\command")!);
+        Assert.NotNull(Value(Registry.CurrentUser, @"Software\Classes\.7z\OpenWithProgids", Assoc.ProgId));
+        Assert.EndsWith("\"%1\"", (string)Value(Registry.CurrentUser, @"Software\Classes\" + Assoc.ProgId + @"\shell\open\command")!);
+
+        Assert.True(ShellMenu.Apply(false) && Assoc.Apply(false));
+        Assert.False(ContextMenuQuery.IsInstalled());
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\" + Assoc.ProgId));
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\.7z\OpenWithProgids", Assoc.ProgId));
+    }
+
+    [Fact]
+    public void SetDefaultKeepsWhatItReplacedAndUnregisterGivesItBack()
+    {
+        Set(Registry.CurrentUser, @"Software\Classes\.zip", "OldZip.Handler");
+        Assert.True(Assoc.SetDefaultSilent());
+        Assert.Equal(Assoc.ProgId, Value(Registry.CurrentUser, @"Software\Classes\.zip"));
+        Assert.Equal(Assoc.ProgId, Value(Registry.CurrentUser, @"Software\Classes\.rar"));
+        Assert.True(Assoc.Apply(false));
+        Assert.Equal("OldZip.Handler", Value(Registry.CurrentUser, @"Software\Classes\.zip"));
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\.rar"));
+    }
+
+    [Fact]
+    public void ClassicMenuIsAppliedRemovedAndRepairedOnStart()
+    {
+        const string key = @"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}\InprocServer32";
+        Assert.True(ClassicMenu.Apply(true, out var diag));
+        Assert.Contains("InprocServer32", diag);
+        Assert.Equal("", Value(Registry.CurrentUser, key));
+        Assert.True(ClassicMenu.Apply(false, out _));
+        Assert.Null(Value(Registry.CurrentUser, key));
+        AppConfig.ClassicMenu = true;
+        try { ClassicMenu.Ensure(); } finally { AppConfig.ClassicMenu = false; }
+        Assert.Equal("", Value(Registry.CurrentUser, key));
+        ClassicMenu.Apply(false, out _);
+        Assert.False(ClassicMenu.RestartExplorer());   // no Explorer here
+    }
+
+    [Fact]
+    public void MachineHandlerIsRegisteredAndCountsAsOurs()
+    {
+        Assert.True(ShellMenu.MachineExt(true));
+        Assert.Equal(ShellMenu.HandlerClsid, Value(Registry.LocalMachine, @"Software\Classes\*\shellex\ContextMenuHandlers\7eZip"));
+        Assert.NotNull(Value(Registry.LocalMachine, @"Software\Classes\CLSID\" + ShellMenu.HandlerClsid + @"\InprocServer32"));
+        Assert.Contains(CtxMenu.Enumerate(), i => i.IsOurs && i.Machine && i.Clsid == ShellMenu.HandlerClsid);
+        Assert.DoesNotContain(CtxMenu.Manageable(), i => i.Clsid == ShellMenu.HandlerClsid);
+        Assert.True(ShellMenu.MachineExt(false));
+        Assert.Null(Value(Registry.LocalMachine, @"Software\Classes\CLSID\" + ShellMenu.HandlerClsid));
+    }
+
+    [Fact]
+    public void MachineVerbIsBlockedAtUserLevelAndFoundAgainBySig()
+    {
+        Set(Registry.LocalMachine, @"Software\Classes\*\shell\FooOpen", "用 Foo 打开");
+        Set(Registry.LocalMachine, @"Software\Classes\*\shell\FooOpen\command", "\"/opt/foo/foo.exe\" \"%1\"");
+        var it = CtxMenu.Manageable().Single(i => i.SubName.Equals("FooOpen", StringComparison.OrdinalIgnoreCase));
+        Assert.True(it.Machine && it.Enabled && !it.IsSystem);
+        Assert.Equal("foo.exe", it.Owner);
+        Assert.Null(CtxMenu.Find("hklm-nosuch"));
+
+        Assert.True(CtxMenu.SetEnabled(CtxMenu.Find(it.Sig)!, false, out _));
+        Assert.NotNull(Value(Registry.CurrentUser, @"Software\Classes\*\shell\FooOpen", "LegacyDisable"));
+        Assert.NotNull(Value(Registry.LocalMachine, @"Software\Classes\*\shell\FooOpen\command"));   // system key untouched
+        Assert.False(CtxMenu.Find(it.Sig)!.Enabled);
+        Assert.Contains($"{it.Sig}\toff", CtxMenu.ListForScript());
+
+        Assert.True(CtxMenu.SetEnabled(it, true, out _));
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\*\shell\FooOpen"));
+        Assert.True(CtxMenu.Find(it.Sig)!.Enabled);
+    }
+
+    [Fact]
+    public void HandlerIsBlankedEverywhereWithABackupAndRestored()
+    {
+        const string clsid = "{11111111-2222-3333-4444-555555555555}";
+        const string machineRel = @"Software\Classes\*\shellex\ContextMenuHandlers\CloudDrive";
+        const string userRel = @"Software\Classes\Directory\shellex\ContextMenuHandlers\CloudDrive";
+        Set(Registry.LocalMachine, machineRel, clsid);
+        Set(Registry.LocalMachine, @"Software\Classes\CLSID\" + clsid, "CloudDrive 扩展");
+        Set(Registry.LocalMachine, @"Software\Classes\CLSID\" + clsid + @"\InprocServer32", "/opt/cloud/cloud.dll");
+        Set(Registry.CurrentUser, userRel, clsid);   // the same handler registered once more, per user
+        var it = CtxMenu.Manageable().Single(i => i.Machine && i.Clsid == clsid);
+        Assert.Equal("CloudDrive 扩展", it.Display);
+        Assert.Contains($"[{it.Sig}]", CtxMenu.Dump());
+
+        Assert.True(CtxMenu.SetEnabled(it, false, out var note));
+        Assert.Contains("2", note);
+        Assert.Equal("", Value(Registry.CurrentUser, machineRel));
+        Assert.Equal("", Value(Registry.CurrentUser, userRel));
+        Assert.Equal(clsid, Value(Registry.LocalMachine, machineRel));   // system key untouched
+        Assert.False(CtxMenu.Find(it.Sig)!.Enabled);
+
+        Assert.True(CtxMenu.SetEnabled(it, true, out _));
+        Assert.Null(Value(Registry.CurrentUser, machineRel));              // had no user value: removed
+        Assert.Equal(clsid, Value(Registry.CurrentUser, userRel));         // had one: restored from the backup
+        Assert.True(CtxMenu.Find(it.Sig)!.Enabled);
+        using var backups = Registry.CurrentUser.OpenSubKey(@"Software\7eZip\CtxMenu");
+        Assert.Empty(backups?.GetSubKeyNames() ?? Array.Empty<string>());
+    }
+
+    [Fact]
+    public void CtxSetFromTheCommandLineReportsItsResult()
+    {
+        Set(Registry.LocalMachine, @"Software\Classes\Drive\shell\BarScan", "Bar 扫描");
+        Set(Registry.LocalMachine, @"Software\Classes\Drive\shell\BarScan\command", "bar.exe %1");
+        string sig = CtxMenu.Manageable().Single(i => i.SubName.Equals("BarScan", StringComparison.OrdinalIgnoreCase)).Sig;
+        Assert.StartsWith("OK off " + sig, Sandbox.Run("--ctx-set", sig, "off").Trim());
+        Assert.Contains(sig + "\toff", Sandbox.Run("--ctx-list"));
+        Assert.StartsWith("NOTFOUND", Sandbox.Run("--ctx-set", "hkcu-0000000000", "on").Trim());
+        Assert.Equal("", Sandbox.Run("--ctx-names", "{11111111-2222-3333-4444-555555555555}|/tmp").Trim());   // no COM here
+    }
+}
