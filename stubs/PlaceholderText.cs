@@ -30,12 +30,12 @@ public static class PlaceholderTextExtensions
                 var hint = Hints.GetValue(tb, t =>
                 {
                     // 作为兄弟控件盖在文本框上 (Mono 不画文本框的子控件)
-                    var l = new Label { AutoSize = false, Cursor = Cursors.IBeam, Padding = new Padding(2, 0, 0, 0), TextAlign = ContentAlignment.MiddleLeft };
+                    var l = new Label { AutoSize = true, Cursor = Cursors.IBeam };
                     l.Click += (_, _) => t.Focus();
                     void Sync()
                     {
                         if (t.Parent != null && l.Parent != t.Parent) { l.Parent?.Controls.Remove(l); t.Parent.Controls.Add(l); }
-                        l.Bounds = new Rectangle(t.Left + 2, t.Top + 2, Math.Max(1, t.Width - 4), Math.Max(1, t.Height - 4));
+                        l.Location = new Point(t.Left + 3, t.Top + Math.Max(1, (t.Height - l.Height) / 2));
                         l.Font = t.Font; l.ForeColor = SystemColors.GrayText; l.BackColor = t.BackColor;
                         l.Visible = t.TextLength == 0;
                         if (t.TextLength == 0) l.BringToFront();

@@ -61,7 +61,10 @@ internal static class Sandbox
         return Process.Start(psi)!;
     }
 
-    /// <summary>Waits for a task while pumping the window messages its continuations are posted to.</summary>
+    /// <summary>
+    /// Waits for a task while pumping the window messages its continuations are posted to
+    /// (a thread that has made a form carries the Windows Forms context, so .Result there would deadlock).
+    /// </summary>
     public static T Pump<T>(Task<T> task)
     {
         var until = DateTime.UtcNow.AddSeconds(60);

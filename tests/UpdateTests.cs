@@ -17,7 +17,7 @@ public class UpdateTests : IDisposable
         Publish("9.9");
         _server = Process.Start(new ProcessStartInfo("python3") { UseShellExecute = false, Arguments =
             $"\"{Path.Combine(root, "stubs", "update_site.py")}\" {Sandbox.UpdatePort} \"{_site}\"" })!;
-        for (int i = 0; i < 100 && Updater.CheckAsync().Result == null; i++) Thread.Sleep(100);
+        for (int i = 0; i < 100 && Sandbox.Pump(Updater.CheckAsync()) == null; i++) Thread.Sleep(100);
     }
 
     void Publish(string version) => File.WriteAllText(Path.Combine(_site, "version.json"),
@@ -28,12 +28,12 @@ public class UpdateTests : IDisposable
     [Fact]
     public void NewerVersionIsFoundAndDownloadedWithProgress()
     {
-        var info = Updater.CheckAsync().Result;
+        var info = Sandbox.Pump(Updater.CheckAsync());
         Assert.NotNull(info);
         Assert.Equal("9.9", info!.Version);
         Assert.Equal(Updater.Base + "/setup.exe", info.Url);
         int pct = 0;
-        string file = Updater.DownloadAsync(info.Url, new SyncProgress(p => pct = p.pct)).Result;
+        string file = Sandbox.Pump(Updater.DownloadAsync(info.Url, new SyncProgress(p => pct = p.pct)));
         Assert.Equal(200_000, new FileInfo(file).Length);
         Assert.Equal(100, pct);
     }
@@ -42,10 +42,10 @@ public class UpdateTests : IDisposable
     public void SameVersionOrSiteDownMeansNoUpdate()
     {
         Publish(Updater.CurrentVersion);
-        Assert.Null(Updater.CheckAsync().Result);
+        Assert.Null(Sandbox.Pump(Updater.CheckAsync()));
         Dispose();
         Publish("9.9");
-        Assert.Null(Updater.CheckAsync().Result);
+        Assert.Null(Sandbox.Pump(Updater.CheckAsync()));
     }
 
     [Fact]
@@ -61,9 +61,9 @@ public class UpdateTests : IDisposable
     [Fact]
     public void FeedbackReachesTheSiteAndAnEmptyOneIsRefused()
     {
-        Assert.Null(FeedbackDialog.SendAsync("列表很好用", "me@example.com").Result);
+        Assert.Null(Sandbox.Pump(FeedbackDialog.SendAsync("列表很好用", "me@example.com")));
         Assert.Contains("列表很好用", File.ReadAllText(Path.Combine(_site, "feedback.log")));
-        Assert.NotNull(FeedbackDialog.SendAsync("", "").Result);
+        Assert.NotNull(Sandbox.Pump(FeedbackDialog.SendAsync("", "")));
 
         using var dlg = new FeedbackDialog();
         dlg.Show();
