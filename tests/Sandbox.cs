@@ -69,6 +69,7 @@ internal static class Sandbox
     {
         var until = DateTime.UtcNow.AddSeconds(60);
         while (!task.IsCompleted && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+        if (!task.IsCompleted) throw new TimeoutException("task did not finish");
         return task.GetAwaiter().GetResult();
     }
 
