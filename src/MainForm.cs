@@ -688,7 +688,7 @@ public sealed class MainForm : Form
         // earlier copy without asking.
         string viewDir = Path.Combine(Path.GetTempPath(), "7eZip", "view");
         SetBusy(true);
-        var res = await SevenZipEngine.ExtractAsync(_archivePath!, viewDir, null, null, default, null, "-aoa",
+        var res = await SevenZipEngine.ExtractAsync(_archivePath!, viewDir, _pwd, null, default, null, "-aoa",
             new[] { entryPath });
         SetBusy(false);
 
