@@ -136,4 +136,28 @@ public class ShellTests
         Assert.StartsWith("NOTFOUND", Sandbox.Run("--ctx-set", "hkcu-0000000000", "on").Trim());
         Assert.Equal("", Sandbox.Run("--ctx-names", "{11111111-2222-3333-4444-555555555555}|/tmp").Trim());   // no COM here
     }
+
+    [Fact]
+    public void ManagerWindowSearchesAndSwitchesTheVisibleRows()
+    {
+        Set(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm", "在此打开 Baz 终端");
+        Set(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm\command", "\"/opt/baz/baz\" \"%V\"");
+        Set(Registry.CurrentUser, @"Software\Classes\Directory\shell\QuxSync", "Qux 同步");
+        Set(Registry.CurrentUser, @"Software\Classes\Directory\shell\QuxSync\command", "/opt/qux/qux %1");
+        using var f = new CtxMenuForm();
+        f.Show(); Application.DoEvents();
+        var rows = Sandbox.Field<List<(Control Row, CtxItem Item, Label NameLbl)>>(f, "_rows");
+        Assert.Contains(rows, r => r.Item.Display == "Qux 同步");
+        Sandbox.Field<SearchBox>(f, "_search").Inner.Text = "baz";
+        Assert.Equal(new[] { "在此打开 Baz 终端" }, rows.Where(r => r.Row.Visible).Select(r => r.Item.Display));
+
+        Sandbox.Call(f, "Bulk", false);   // 全部关闭: only the rows the search shows
+        Assert.NotNull(Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm", "LegacyDisable"));
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\QuxSync", "LegacyDisable"));
+        Assert.EndsWith("关闭 1 项", Sandbox.Field<Label>(f, "_status").Text);
+        Sandbox.Call(f, "Clean");          // 一键清爽: third-party items, whatever the search
+        Assert.NotNull(Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\QuxSync", "LegacyDisable"));
+        Sandbox.Call(f, "Bulk", true);
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm", "LegacyDisable"));
+    }
 }
