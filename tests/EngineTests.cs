@@ -144,8 +144,7 @@ public class EngineTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(view, "proj", "子目录")));
 
         File.WriteAllText(Path.Combine(view, "proj", "a.txt"), "changed!");
-        using var f = new MainForm(null);
-        Sandbox.Call(f, "UpdateBackToArchive", zip, view, "proj/a.txt");
+        Sandbox.OnUi(() => { using var f = new MainForm(null); Sandbox.Call(f, "UpdateBackToArchive", zip, view, "proj/a.txt"); });
         Assert.Equal(8, SevenZipEngine.ListAsync(zip, null).Result.Single(e => e.Path.Replace('\\', '/') == "proj/a.txt").Size);
     }
 

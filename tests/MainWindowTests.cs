@@ -5,7 +5,7 @@ public class MainWindowTests
     public MainWindowTests() => Sandbox.Init();
 
     [Fact]
-    public void BrowsesFoldersWithHistorySearchAndUp()
+    public void BrowsesFoldersWithHistorySearchAndUp() => Sandbox.OnUi(() =>
     {
         string dir = Sandbox.TempDir();
         Directory.CreateDirectory(Path.Combine(dir, "sub"));
@@ -35,10 +35,10 @@ public class MainWindowTests
         Sandbox.Call(f, "GoUp");
         Assert.Equal(Path.GetDirectoryName(dir), Sandbox.Field<string>(f, "_browsePath"));
         f.Close();
-    }
+    });
 
     [Fact]
-    public void WindowBoundsAreSavedOnCloseAndRestored()
+    public void WindowBoundsAreSavedOnCloseAndRestored() => Sandbox.OnUi(() =>
     {
         var f = new MainForm(null);
         f.Show(); Application.DoEvents();
@@ -47,10 +47,10 @@ public class MainWindowTests
         AppConfig.Load();
         using var g = new MainForm(null);
         Assert.Equal(new Rectangle(120, 80, 1000, 700), g.Bounds);
-    }
+    });
 
     [Fact]
-    public void SettingsAreSavedAndReadBack()
+    public void SettingsAreSavedAndReadBack() => Sandbox.OnUi(() =>
     {
         AppConfig.OpenFolderAfterExtract = true;
         AppConfig.OverwriteMode = 3;
@@ -63,10 +63,10 @@ public class MainWindowTests
         Assert.Equal(3, s.OverwriteMode);
         Assert.False(s.CheckUpdate);
         AppConfig.OpenFolderAfterExtract = false; AppConfig.OverwriteMode = 0; AppConfig.AutoCheckUpdate = true; AppConfig.Save();
-    }
+    });
 
     [Fact]
-    public void HashFormComputesAndComparesPastedHashes()
+    public void HashFormComputesAndComparesPastedHashes() => Sandbox.OnUi(() =>
     {
         string file = Sandbox.Write(Path.Combine(Sandbox.TempDir(), "h.txt"), "hello\n");
         using var h = new HashForm(file);
@@ -79,10 +79,10 @@ public class MainWindowTests
         Assert.StartsWith("✔", Sandbox.Field<Label>(h, "_match").Text);
         paste.Text = "0000";
         Assert.StartsWith("✘", Sandbox.Field<Label>(h, "_match").Text);
-    }
+    });
 
     [Fact]
-    public void CompressWithProgressWindowDeletesSourcesWhenSetTo()
+    public void CompressWithProgressWindowDeletesSourcesWhenSetTo() => Sandbox.OnUi(() =>
     {
         string dir = Sandbox.TempDir();
         string src = Sandbox.Write(Path.Combine(dir, "src", "f.txt"), "data");
@@ -92,5 +92,5 @@ public class MainWindowTests
         finally { AppConfig.DeleteSourceAfterCompress = false; }
         Assert.Contains(SevenZipEngine.ListAsync(zip, null).Result, e => e.Path.Replace('\\', '/') == "src/f.txt");
         Assert.False(Directory.Exists(Path.GetDirectoryName(src)));
-    }
+    });
 }

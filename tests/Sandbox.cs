@@ -21,8 +21,23 @@ internal static class Sandbox
         UpdatePort = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         Environment.SetEnvironmentVariable("ZC_UPDATE_BASE", $"http://127.0.0.1:{UpdatePort}");
         Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
-        // Windows Forms binds to the display once; tests that hide DISPLAY later must find it bound.
-        using (new Form()) { }
+        // Mono's Windows Forms belongs to the thread that first used it, so every window of the tests
+        // is made on one thread of our own; it binds to the display before any test hides DISPLAY.
+        var jobs = UiJobs;   // the thread must not touch Sandbox's statics while this constructor runs
+        new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true }.Start();
+        OnUi(() => { using (new Form()) { } });
+    }
+
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> UiJobs = new();
+
+    /// <summary>Runs a test body that touches windows on the UI thread, and rethrows what it throws.</summary>
+    public static void OnUi(Action body)
+    {
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        UiJobs.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+        done.Wait();
+        if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
     }
 
     public static void Init() { }
@@ -68,7 +83,8 @@ internal static class Sandbox
     public static T Pump<T>(Task<T> task)
     {
         var until = DateTime.UtcNow.AddSeconds(60);
-        while (!task.IsCompleted && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+        bool ui = SynchronizationContext.Current is WindowsFormsSynchronizationContext;
+        while (!task.IsCompleted && DateTime.UtcNow < until) { if (ui) Application.DoEvents(); Thread.Sleep(10); }
         if (!task.IsCompleted) throw new TimeoutException("task did not finish");
         return task.GetAwaiter().GetResult();
     }

@@ -138,7 +138,7 @@ public class ShellTests
     }
 
     [Fact]
-    public void ManagerWindowSearchesAndSwitchesTheVisibleRows()
+    public void ManagerWindowSearchesAndSwitchesTheVisibleRows() => Sandbox.OnUi(() =>
     {
         Set(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm", "在此打开 Baz 终端");
         Set(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm\command", "\"/opt/baz/baz\" \"%V\"");
@@ -159,5 +159,5 @@ public class ShellTests
         Assert.NotNull(Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\QuxSync", "LegacyDisable"));
         Sandbox.Call(f, "Bulk", true);
         Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\Directory\shell\BazTerm", "LegacyDisable"));
-    }
+    });
 }

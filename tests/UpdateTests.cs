@@ -59,7 +59,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void FeedbackReachesTheSiteAndAnEmptyOneIsRefused()
+    public void FeedbackReachesTheSiteAndAnEmptyOneIsRefused() => Sandbox.OnUi(() =>
     {
         Assert.Null(Sandbox.Pump(FeedbackDialog.SendAsync("列表很好用", "me@example.com")));
         Assert.Contains("列表很好用", File.ReadAllText(Path.Combine(_site, "feedback.log")));
@@ -71,7 +71,7 @@ public class UpdateTests : IDisposable
         Assert.Contains("请先写下", Sandbox.Field<Label>(dlg, "_hint").Text);
         Assert.Equal(DialogResult.None, dlg.DialogResult);
         Assert.Single(File.ReadAllLines(Path.Combine(_site, "feedback.log")));
-    }
+    });
 
     sealed class SyncProgress(Action<(int pct, long read)> report) : IProgress<(int pct, long read)>
     {
