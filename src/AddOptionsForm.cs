@@ -121,11 +121,11 @@ public sealed class AddOptionsForm : Form
         Controls.Add(browse);
         y += 44;
 
-        var ok = new FlatButton { Text = "确定", Left = x + cw - 172, Top = y, Width = 88, Height = 32, Kind = BtnKind.Primary, DialogResult = DialogResult.OK };
+        var ok = new FlatButton { Text = "确定", Left = x + cw - 172, Top = y, Width = 88, Height = 32, Kind = BtnKind.Primary };
         var cancel = new FlatButton { Text = "取消", Left = x + cw - 74, Top = y, Width = 88, Height = 32, Kind = BtnKind.Secondary, DialogResult = DialogResult.Cancel };
-        // Resetting DialogResult to None keeps the dialog open when validation or the conflict
-        // prompt fails.
-        ok.Click += (_, _) => { if (!Commit()) DialogResult = DialogResult.None; };
+        // OK is given only after validation and the conflict prompt pass; a modal form closes as
+        // soon as it has a result (at once under Mono), so a failed 确定 leaves the dialog open.
+        ok.Click += (_, _) => { if (Commit()) DialogResult = DialogResult.OK; };
         Controls.Add(ok); Controls.Add(cancel);
         AcceptButton = ok; CancelButton = cancel;
 
@@ -139,9 +139,11 @@ public sealed class AddOptionsForm : Form
         _fmt.SelectedIndexChanged += (_, _) =>
         {
             var d2 = Path.GetDirectoryName(_out.Text) ?? dir;
-            // GetFileNameWithoutExtension strips only the last extension, so "a.tar.gz" becomes
-            // "a.tar" and switching to zip gives "a.tar.zip".
-            var s = Path.GetFileNameWithoutExtension(_out.Text);
+            // The whole format extension is swapped, longest first, so "a.tar.gz" becomes "a" and not
+            // "a.tar"; a name without a format extension keeps its name and gets the new one.
+            var s = Path.GetFileName(_out.Text);
+            var old = Formats.Select(f => f.Ext).OrderByDescending(e => e.Length).FirstOrDefault(e => s.EndsWith(e, StringComparison.OrdinalIgnoreCase));
+            if (old != null) s = s.Substring(0, s.Length - old.Length);
             if (string.IsNullOrEmpty(s)) s = stem;
             _out.Text = Path.Combine(d2, s + CurrentExt());
             // Name encryption only applies to 7z; it is left enabled at startup whatever format

@@ -705,9 +705,10 @@ public sealed class MainForm : Form
         catch { _status.Text = "系统不知道怎么打开这个文件。"; return; }
         if (proc == null) return;
 
-        // The archive path is captured now, because _archivePath may point at another archive, or
-        // be null, by the time the viewer exits.
+        // The archive path and its password are captured now, because _archivePath may point at
+        // another archive, or be null, by the time the viewer exits.
         string archive = _archivePath!;
+        string? pwd = _pwd;
         proc.EnableRaisingEvents = true;
         // Exited fires on a thread-pool thread, so the prompt and the write-back are marshalled to
         // the UI thread with BeginInvoke.
@@ -723,7 +724,7 @@ public sealed class MainForm : Form
                             $"{Path.GetFileName(local)} 被修改过。\n要把修改更新回压缩包吗?",
                             "七亿压缩", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
-                        UpdateBackToArchive(archive, viewDir, entryPath);
+                        UpdateBackToArchive(archive, viewDir, entryPath, pwd);
                     }
                 }));
                 // An unmodified copy is deleted right away. A modified copy is kept so that the
@@ -735,7 +736,7 @@ public sealed class MainForm : Form
         };
     }
 
-    private void UpdateBackToArchive(string archive, string viewDir, string entryPath)
+    private void UpdateBackToArchive(string archive, string viewDir, string entryPath, string? password)
     {
         // 用引擎的 u 命令把临时目录里改过的文件写回压缩包
         try
@@ -752,6 +753,8 @@ public sealed class MainForm : Form
             };
             psi.ArgumentList.Add("u");
             psi.ArgumentList.Add("-y");
+            // 加密包用打开时输入的密码写回 (-mhe 的包引擎会照旧加密文件名)
+            if (!string.IsNullOrEmpty(password)) psi.ArgumentList.Add("-p" + password);
             psi.ArgumentList.Add(Path.GetFullPath(archive));
             psi.ArgumentList.Add(entryPath);
             using var proc = Process.Start(psi)!;

@@ -21,6 +21,11 @@ public static class SingleInstance
     private static bool _collecting;
     private static DateTime _lastArrival;
     private static FileStream? _lock;
+    private static NamedPipeServerStream? _server;
+    private static bool _retired;
+
+    // 这些模式开了窗口就不再读迟到的路径: 收集完就让出锁和管道, 之后再起的进程自己开窗口
+    private static readonly CliMode[] NoLatePaths = { CliMode.Open, CliMode.ExtractTo, CliMode.OfferDefault };
 
     /// <summary>主进程返回合并后的请求; 已交给主进程的返回 null。</summary>
     public static CliRequest? Collect(CliRequest req)
@@ -50,6 +55,7 @@ public static class SingleInstance
                 if ((now - _lastArrival).TotalMilliseconds >= 800 || (now - start).TotalSeconds >= 3)
                 {
                     _collecting = false;
+                    if (NoLatePaths.Contains(req.Mode)) Retire();
                     var all = req.Paths.Concat(Gathered).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                     return new CliRequest { Mode = req.Mode, Paths = all };
                 }
@@ -93,7 +99,8 @@ public static class SingleInstance
             fs.Write(pid, 0, pid.Length);
             fs.Flush();
             _lock = fs;
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _lock?.Dispose(); File.Delete(lockPath); } catch { } };
+            // DeleteOnClose 关掉就删了锁文件; 再按名删可能删到下一个主进程的锁
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _lock?.Dispose(); } catch { } };
             return true;
         }
         catch (IOException)
@@ -115,6 +122,14 @@ public static class SingleInstance
         catch { return false; }
     }
 
+    /// <summary>先停管道再放锁: 新进程连不上也抢不到锁时会等着重试。</summary>
+    private static void Retire()
+    {
+        _retired = true;
+        try { _server?.Dispose(); } catch { }
+        try { _lock?.Dispose(); _lock = null; } catch { }
+    }
+
     private static void Serve(string name)
     {
         while (true)
@@ -122,10 +137,10 @@ public static class SingleInstance
             NamedPipeServerStream server;
             try
             {
-                server = new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
+                lock (Gate) { if (_retired) return; _server = server = new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances); }
                 server.WaitForConnection();
             }
-            catch { Thread.Sleep(100); continue; }
+            catch { if (_retired) return; Thread.Sleep(100); continue; }
             Task.Run(() =>
             {
                 try

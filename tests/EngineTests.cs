@@ -144,8 +144,20 @@ public class EngineTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(view, "proj", "子目录")));
 
         File.WriteAllText(Path.Combine(view, "proj", "a.txt"), "changed!");
-        Sandbox.OnUi(() => { using var f = new MainForm(null); Sandbox.Call(f, "UpdateBackToArchive", zip, view, "proj/a.txt"); });
+        Sandbox.OnUi(() => { using var f = new MainForm(null); Sandbox.Call(f, "UpdateBackToArchive", zip, view, "proj/a.txt", null); });
         Assert.Equal(8, SevenZipEngine.ListAsync(zip, null).Result.Single(e => e.Path.Replace('\\', '/') == "proj/a.txt").Size);
+    }
+
+    [Fact]
+    public void ViewedEntryGoesBackIntoAnEncryptedArchiveWithItsPassword()
+    {
+        var he = Pack("he.7z", new CompressOptions { Format = ArchiveFormat.SevenZip, Password = "pw", EncryptNames = true }, Tree());
+        string view = Path.Combine(_dir, "view");
+        Assert.True(SevenZipEngine.ExtractAsync(he, view, "pw", null, default, null, "-aoa", new[] { "proj/a.txt" }).Result.Ok);
+        File.WriteAllText(Path.Combine(view, "proj", "a.txt"), "changed!");
+        Sandbox.OnUi(() => { using var f = new MainForm(null); Sandbox.Call(f, "UpdateBackToArchive", he, view, "proj/a.txt", "pw"); });
+        Assert.Equal(8, SevenZipEngine.ListAsync(he, "pw").Result.Single(e => e.Path.Replace('\\', '/') == "proj/a.txt").Size);
+        Assert.Throws<AggregateException>(() => SevenZipEngine.ListAsync(he, null).Result);   // names still hidden
     }
 
     [Fact]

@@ -32,6 +32,23 @@ public class ExplorerVerbTests
     }
 
     [Fact]
+    public void AnArchiveOpenedAfterTheFirstWindowGetsItsOwn()
+    {
+        string a = Path.Combine(_dir, "a.zip"), b = Path.Combine(_dir, "b.7z");
+        Sandbox.Write(Path.Combine(_dir, "f.txt"), "f");
+        foreach (var archive in new[] { a, b })
+            Assert.True(SevenZipEngine.CompressAsync(new List<string> { Path.Combine(_dir, "f.txt") }, archive, new CompressOptions()).Result.Ok);
+        string log = Path.Combine(Path.GetTempPath(), "7ezip-cli.log");
+        bool Logged(System.Diagnostics.Process p, string what) => File.Exists(log) && File.ReadAllText(log).Contains($"[pid {p.Id}] {what}");
+        using var first = Sandbox.Start("--open", a);
+        for (int i = 0; i < 300 && !Logged(first, "primary"); i++) Thread.Sleep(100);
+        using var second = Sandbox.Start(b);   // what a double-click in Explorer starts
+        for (int i = 0; i < 300 && !Logged(second, "primary") && !second.HasExited; i++) Thread.Sleep(100);
+        try { Assert.True(Logged(second, "primary: mode=Open paths=1")); }
+        finally { foreach (var p in new[] { first, second }) try { p.Kill(); } catch { } }
+    }
+
+    [Fact]
     public void ExtractVerbsOnTwoArchivesAtOnce()
     {
         string src = Path.Combine(_dir, "src");

@@ -66,6 +66,45 @@ public class MainWindowTests
     });
 
     [Fact]
+    public void AddDialogStaysOpenWhenItsOkFails() => Sandbox.OnUi(() =>
+    {
+        string dir = Sandbox.TempDir();
+        string zip = Sandbox.Write(Path.Combine(dir, "a.zip"), "old");
+        AppConfig.OverwriteMode = 2;   // the same name is skipped, as 取消 in the same-name box
+        using var d = new AddOptionsForm(Path.Combine(dir, "a"));
+        int closings = 0, closingsAfterFail = -1;
+        d.FormClosing += (_, _) => closings++;
+        d.Shown += (_, _) =>
+        {
+            var ok = (IButtonControl)d.AcceptButton!;
+            ok.PerformClick();
+            closingsAfterFail = closings;
+            File.Delete(zip);
+            ok.PerformClick();
+        };
+        try { Assert.Equal(DialogResult.OK, d.ShowDialog()); } finally { AppConfig.OverwriteMode = 0; }
+        Assert.Equal(0, closingsAfterFail);
+        Assert.Equal(zip, d.OutputPath);
+    });
+
+    [Fact]
+    public void AddDialogSwapsTheWholeFormatExtension() => Sandbox.OnUi(() =>
+    {
+        string dir = Sandbox.TempDir();
+        using var d = new AddOptionsForm(Path.Combine(dir, "folderA"));
+        var fmt = Sandbox.Field<ComboBox>(d, "_fmt");
+        var path = Sandbox.Field<TextBox>(d, "_out");
+        foreach (var (i, name) in new[] { (4, "folderA.tar.bz2"), (3, "folderA.tar.gz"), (1, "folderA.7z"), (0, "folderA.zip") })
+        {
+            fmt.SelectedIndex = i;
+            Assert.Equal(Path.Combine(dir, name), path.Text);
+        }
+        path.Text = Path.Combine(dir, "notes.v2");
+        fmt.SelectedIndex = 1;
+        Assert.Equal(Path.Combine(dir, "notes.v2.7z"), path.Text);
+    });
+
+    [Fact]
     public void HashFormComputesAndComparesPastedHashes() => Sandbox.OnUi(() =>
     {
         string file = Sandbox.Write(Path.Combine(Sandbox.TempDir(), "h.txt"), "hello\n");
