@@ -129,6 +129,10 @@ public static class CtxMenu
         {
             using var k = sx.OpenSubKey(name);
             string dv = (k?.GetValue(null) as string ?? "").Trim();
+            // 用户级被我们写成空白的登记处, 按备份里的原值认 (同 RegistrationsOf), 关着也列出来才开得回去
+            if (dv.Length == 0 && !machine)
+                using (var b = Registry.CurrentUser.OpenSubKey(BackupRoot + "\\" + Hash(host + @"\shellex\ContextMenuHandlers\" + name)))
+                    if ((b?.GetValue("orig") as string)?.Trim() is { } o && o.StartsWith("{")) dv = o;
             // Takes the CLSID from the handler name if it starts with "{", otherwise from the
             // default value. Entries with neither are skipped.
             string clsid = name.StartsWith("{") ? name : (dv.StartsWith("{") ? dv : "");
@@ -326,7 +330,8 @@ public static class CtxMenu
                         // deletes the user-level key instead of writing text back.
                         string orig = cur?.GetValue(null) as string ?? "\x01NOTEXIST";
                         using var b = hkcu.CreateSubKey(backupKey, true);
-                        b?.SetValue("orig", orig, RegistryValueKind.String);
+                        // Already blocked: the first backup is kept, or it would hold our own blank.
+                        if (b?.GetValue("orig") is null) b?.SetValue("orig", orig, RegistryValueKind.String);
                     }
                     // A blank default value at the user level hides the handler without touching
                     // the machine-level key. ScanShellEx reads an empty user-level default as the

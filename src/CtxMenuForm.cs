@@ -232,7 +232,7 @@ public sealed class CtxMenuForm : Form
     {
         if (CtxMenu.SetEnabled(it, sw.On, out var err))
         {
-            it.Enabled = sw.On;
+            Mark(it, sw.On);
             _dirty = true;
             UpdateStatus(err);
         }
@@ -258,12 +258,23 @@ public sealed class CtxMenuForm : Form
             // feature, not just this button.
             if (!row.Visible) continue;
             if (it.Enabled == on) continue;
-            if (CtxMenu.SetEnabled(it, on, out _)) { it.Enabled = on; SyncToggle(row, on); ok++; }
+            if (CtxMenu.SetEnabled(it, on, out _)) { Mark(it, on); ok++; }
             else fail++;
         }
         Cursor = Cursors.Default;
         if (ok > 0) _dirty = true;
         UpdateStatus($"{(on ? "开启" : "关闭")} {ok} 项" + (fail > 0 ? $"，{fail} 项失败" : ""));
+    }
+
+    /// <summary>
+    /// A shellex switch acts on every registration of its CLSID, so every row of that handler is
+    /// updated with it.
+    /// </summary>
+    private void Mark(CtxItem it, bool on)
+    {
+        foreach (var (row, other, _) in _rows)
+            if (other == it || it.Kind == "shellex" && other.Kind == "shellex" && other.Clsid.Equals(it.Clsid, StringComparison.OrdinalIgnoreCase))
+            { other.Enabled = on; SyncToggle(row, on); }
     }
 
     private static void SyncToggle(Control row, bool on)
@@ -312,7 +323,7 @@ public sealed class CtxMenuForm : Form
         {
             if (!it.Enabled) continue;                 // 已经关着的不用动
             if (!ShouldClean(it)) continue;
-            if (CtxMenu.SetEnabled(it, false, out _)) { it.Enabled = false; SyncToggle(row, false); ok++; }
+            if (CtxMenu.SetEnabled(it, false, out _)) { Mark(it, false); ok++; }
             else fail++;
         }
         Cursor = Cursors.Default;

@@ -126,6 +126,46 @@ public class ShellTests
     }
 
     [Fact]
+    public void UserHandlerStillListsWhenOffAndComesBack()
+    {
+        const string clsid = "{AAAAAAAA-1111-2222-3333-444444444444}";
+        const string rel = @"Software\Classes\*\shellex\ContextMenuHandlers\FooShare";
+        Set(Registry.CurrentUser, rel, clsid);
+        Set(Registry.CurrentUser, @"Software\Classes\CLSID\" + clsid, "FooShare 共享");
+        Set(Registry.CurrentUser, @"Software\Classes\CLSID\" + clsid + @"\InprocServer32", "/opt/foo/share.dll");
+        var it = CtxMenu.Manageable().Single(i => i.Clsid == clsid);
+        Assert.True(CtxMenu.SetEnabled(it, false, out _));
+
+        var off = CtxMenu.Find(it.Sig)!;
+        Assert.False(off.Enabled);
+        Assert.Equal(("FooShare 共享", "share.dll"), (off.Display, off.Owner));
+        Assert.Contains($"{it.Sig}\toff", CtxMenu.ListForScript());
+        Assert.True(CtxMenu.SetEnabled(off, true, out _));
+        Assert.Equal(clsid, Value(Registry.CurrentUser, rel));
+        Assert.True(CtxMenu.Find(it.Sig)!.Enabled);
+    }
+
+    [Fact]
+    public void HandlerOnTwoPlacesSwitchesAllRowsAndSurvivesASecondBlock() => Sandbox.OnUi(() =>
+    {
+        const string clsid = "{BBBBBBBB-1111-2222-3333-444444444444}";
+        foreach (var host in new[] { "*", "Directory" })
+            Set(Registry.LocalMachine, $@"Software\Classes\{host}\shellex\ContextMenuHandlers\BarExt", clsid);
+        using var f = new CtxMenuForm();
+        var rows = Sandbox.Field<List<(Control Row, CtxItem Item, Label NameLbl)>>(f, "_rows").Where(r => r.Item.Clsid == clsid).ToList();
+        Assert.Equal(2, rows.Count);
+        var sw = rows[0].Row.Controls.OfType<ToggleSwitch>().Single();
+        sw.On = false;
+        Sandbox.Call(f, "OnToggle", rows[0].Item, sw);
+        Assert.False(rows[1].Row.Controls.OfType<ToggleSwitch>().Single().On);
+
+        Assert.True(CtxMenu.SetEnabled(rows[1].Item, false, out _));   // blocked once more
+        Assert.True(CtxMenu.SetEnabled(rows[0].Item, true, out _));
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\*\shellex\ContextMenuHandlers\BarExt"));
+        Assert.Null(Value(Registry.CurrentUser, @"Software\Classes\Directory\shellex\ContextMenuHandlers\BarExt"));
+    });
+
+    [Fact]
     public void CtxSetFromTheCommandLineReportsItsResult()
     {
         Set(Registry.LocalMachine, @"Software\Classes\Drive\shell\BarScan", "Bar 扫描");
