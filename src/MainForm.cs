@@ -1222,15 +1222,23 @@ public sealed class MainForm : Form
     private async Task CheckUpdatesAsync(bool manual)
     {
         if (manual) _status.Text = "正在检查更新...";
-        UpdateInfo? info = null;
-        try { info = await Updater.CheckAsync(); } catch { }
-        // The check time is recorded even when the check threw, so a failing check is not retried
-        // until 6 hours have passed.
+        UpdateInfo? info;
+        try { info = await Updater.CheckAsync(); }
+        catch (Exception ex)
+        {
+            // No answer: the check time is not recorded, and the automatic check stays quiet and
+            // leaves the status bar as it was.
+            if (!manual) return;
+            string why = ex.GetBaseException().Message;
+            _status.Text = "检查更新失败: " + why;
+            MessageBox.Show(this, "检查更新失败: " + why, "检查更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+        // Only a check that got an answer is recorded, so a failed one is retried on the next start.
         AppConfig.LastUpdateCheck = DateTime.UtcNow.Ticks;
         AppConfig.Save();
 
-        // A null result, whether there is no update or the check failed, is reported as already up
-        // to date.
+        // A null result means the site's version is not newer.
         if (info == null)
         {
             _status.Text = "已是最新版本 v" + Updater.CurrentVersion;

@@ -31,24 +31,21 @@ public static class Updater
         }
     }
 
-    /// <summary>拉 version.json; 有新版返回 UpdateInfo, 否则 null (静默失败不打扰)。
+    /// <summary>拉 version.json; 有新版返回 UpdateInfo, 已是最新返回 null;
+    /// 连不上或清单读不懂就抛异常 (由调用方决定要不要提示)。
     /// 清单里 url 缺 host (以 / 开头) 时按当前 Base 补全。</summary>
     public static async Task<UpdateInfo?> CheckAsync()
     {
-        try
-        {
-            var url = $"{Base}/version.json?t={DateTime.Now.Ticks}"; // 带时间戳参数绕过 CDN 缓存
-            var json = await Http.GetStringAsync(url);
-            using var doc = JsonDocument.Parse(json);
-            var r = doc.RootElement;
-            var ver = r.TryGetProperty("version", out var a) ? (a.GetString() ?? "") : "";
-            var u = r.TryGetProperty("url", out var b) ? (b.GetString() ?? "") : "";
-            var notes = r.TryGetProperty("notes", out var c) ? (c.GetString() ?? "") : "";
-            if (ver.Length == 0 || u.Length == 0) return null;
-            if (u.StartsWith("/")) u = Base.TrimEnd('/') + u; // 相对路径补 host (跟随 Base)
-            return Compare(ver, CurrentVersion) > 0 ? new UpdateInfo { Version = ver, Url = u, Notes = notes } : null;
-        }
-        catch { return null; }
+        var url = $"{Base}/version.json?t={DateTime.Now.Ticks}"; // 带时间戳参数绕过 CDN 缓存
+        var json = await Http.GetStringAsync(url);
+        using var doc = JsonDocument.Parse(json);
+        var r = doc.RootElement;
+        var ver = r.TryGetProperty("version", out var a) ? (a.GetString() ?? "") : "";
+        var u = r.TryGetProperty("url", out var b) ? (b.GetString() ?? "") : "";
+        var notes = r.TryGetProperty("notes", out var c) ? (c.GetString() ?? "") : "";
+        if (ver.Length == 0 || u.Length == 0) throw new FormatException("版本清单缺少 version 或 url");
+        if (u.StartsWith("/")) u = Base.TrimEnd('/') + u; // 相对路径补 host (跟随 Base)
+        return Compare(ver, CurrentVersion) > 0 ? new UpdateInfo { Version = ver, Url = u, Notes = notes } : null;
     }
 
     /// <summary>语义化版本比较: a>b 返回正数, a&lt;b 返回负数。1.37.4 vs 1.37.3 → 1。</summary>

@@ -17,7 +17,7 @@ public class UpdateTests : IDisposable
         Publish("9.9");
         _server = Process.Start(new ProcessStartInfo("python3") { UseShellExecute = false, Arguments =
             $"\"{Path.Combine(root, "stubs", "update_site.py")}\" {Sandbox.UpdatePort} \"{_site}\"" })!;
-        for (int i = 0; i < 100 && Sandbox.Pump(Updater.CheckAsync()) == null; i++) Thread.Sleep(100);
+        for (int i = 0; i < 100; i++) { try { Sandbox.Pump(Updater.CheckAsync()); break; } catch { Thread.Sleep(100); } }
     }
 
     void Publish(string version) => File.WriteAllText(Path.Combine(_site, "version.json"),
@@ -39,14 +39,25 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void SameVersionOrSiteDownMeansNoUpdate()
+    public void SameVersionMeansNoUpdate()
     {
         Publish(Updater.CurrentVersion);
         Assert.Null(Sandbox.Pump(Updater.CheckAsync()));
-        Dispose();
-        Publish("9.9");
-        Assert.Null(Sandbox.Pump(Updater.CheckAsync()));
     }
+
+    [Fact]
+    public void SiteDownIsAFailedCheckNotUpToDate() => Sandbox.OnUi(() =>
+    {
+        Dispose();
+        Assert.ThrowsAny<Exception>(() => Sandbox.Pump(Updater.CheckAsync()));
+        AppConfig.LastUpdateCheck = 0;
+        using var f = new MainForm(null);
+        var status = Sandbox.Field<Label>(f, "_status");
+        string before = status.Text;
+        Sandbox.Pump((Task)Sandbox.Call(f, "CheckUpdatesAsync", false)!);   // the automatic check
+        Assert.Equal(before, status.Text);
+        Assert.Equal(0, AppConfig.LastUpdateCheck);
+    });
 
     [Fact]
     public void CompareOrdersVersionsNumerically()
