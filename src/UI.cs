@@ -99,8 +99,7 @@ public sealed class FlatButton : Control, IButtonControl
 
     // IButtonControl.DialogResult 只是记着给外部 Form 检查,
     // 控件自己默认的 OnClick 啥也不做 —— 必须显式送回 ParentForm,
-    // 否则 ShowDialog 收到的永远是 None。像标准 Button 一样先送再触发 Click,
-    // Click 处理里把 DialogResult 改回 None 才能让对话框不关。
+    // 否则 ShowDialog 收到的永远是 None。像标准 Button 一样先送结果再触发 Click。
     protected override void OnClick(EventArgs e)
     {
         if (DialogResult != System.Windows.Forms.DialogResult.None)
