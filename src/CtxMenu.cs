@@ -21,7 +21,8 @@ namespace ZipClean;
 ///
 /// "关掉"只在用户级打标记, 不动系统键:
 ///  - 动词      在 HKCU 的同名动词键写 LegacyDisable, 打开时删掉该值.
-///  - 处理程序  把该 CLSID 的所有登记处在 HKCU 写成空白默认值, 原值备份在 BackupRoot 下, 打开时按备份还原.
+///  - 处理程序  把该 CLSID 的所有登记处在 HKCU 写成空白默认值, 原值备份在 BackupRoot 下, 打开时按备份还原;
+///              登记名本身就是 CLSID 的 (外壳按键名认, 空白挡不住), 在 HKCU 的 Blocked 名单里记下, 打开时删掉.
 /// </summary>
 public static class CtxMenu
 {
@@ -53,7 +54,9 @@ public static class CtxMenu
                 if (k is null) continue;
                 // Types with neither a shell tree nor a handler list would add no items, so they
                 // are not added as hosts.
-                if (k.OpenSubKey("shell") is null && k.OpenSubKey(@"shellex\ContextMenuHandlers") is null) continue;
+                using (var sh = k.OpenSubKey("shell"))
+                using (var hx = k.OpenSubKey(@"shellex\ContextMenuHandlers"))
+                    if (sh is null && hx is null) continue;
                 string rel = @"SystemFileAssociations\" + n;
                 if (ext.Add(rel)) list.Add((rel, "类型 " + n));
             }
@@ -77,7 +80,7 @@ public static class CtxMenu
             if (classes is null) continue;
             foreach (var (rel, label) in hosts)
             {
-                if (classes.OpenSubKey(rel) is null) continue;
+                using (var hk = classes.OpenSubKey(rel)) if (hk is null) continue;
                 ScanVerbs(classes, hkcu, rel, label, machine, items);
                 ScanShellEx(classes, hkcu, hklmAll, rel, label, machine, items);
             }
@@ -158,9 +161,10 @@ public static class CtxMenu
             // 已知的内建处理程序用中文常用名; 否则登记名的默认值是可读文字时用它
             if (KnownCtxNames.TryGetValue(clsid, out var builtin)) display = builtin;
             else if (display == name && dv.Length > 0 && !dv.StartsWith("{")) display = dv;
-            // 屏蔽判定: 机器级 Blocked 黑名单里有, 或用户级同名登记的默认值为空白 (我们的用户级屏蔽)
+            // 屏蔽判定: Blocked 黑名单 (机器级或用户级) 里有, 或用户级同名登记的默认值写成了空白 (我们的用户级屏蔽);
+            // 没有默认值不算空白: 登记名就是 CLSID 的处理程序本来就不写默认值
             bool userBlank = false; using (var hk = hkcuClasses?.OpenSubKey(host + @"\shellex\ContextMenuHandlers\" + name))
-                userBlank = hk is not null && (hk.GetValue(null) as string ?? "").Length == 0;
+                userBlank = hk is not null && hk.GetValue(null) is string ub && ub.Length == 0;
             // Our handler is also recognised by its fixed CLSID, in case it is registered under a
             // name that contains neither marker.
             bool ours = IsOursName(name) || clsid.Equals("{7E9B2A61-5C4D-4E8F-B3A0-9D2E1F5C8A7B}", StringComparison.OrdinalIgnoreCase);
@@ -214,9 +218,13 @@ public static class CtxMenu
         var s = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            using var mach = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(BlockedKey);
-            if (mach is not null)
-                foreach (string v in mach.GetValueNames()) if (v.Length > 0) s.Add(v);
+            // 机器级的, 加上用户级的 (登记名就是 CLSID 的处理程序由我们记在这里)
+            foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+            {
+                using var bl = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64).OpenSubKey(BlockedKey);
+                if (bl is not null)
+                    foreach (string v in bl.GetValueNames()) if (v.Length > 0) s.Add(v);
+            }
         }
         catch { }
         return s;
@@ -314,11 +322,19 @@ public static class CtxMenu
             // When no registration is found, the item's own path is still handled, so turning it
             // off always writes at least one place.
             if (regs.Count == 0) regs.Add(it.RelPath); // 一处都没查到就按本项自己的位置
+            // 登记名本身就是该 CLSID: 外壳不看默认值, 只能靠 Blocked 名单
+            bool NamedByClsid(string rel) => rel.EndsWith("\\" + it.Clsid, StringComparison.OrdinalIgnoreCase);
 
             if (!on)
             {
                 foreach (string rel in regs)
                 {
+                    if (NamedByClsid(rel))
+                    {
+                        using var bl = hkcu.CreateSubKey(BlockedKey, true);
+                        bl?.SetValue(it.Clsid, "", RegistryValueKind.String);
+                        continue;
+                    }
                     // The backup key is the lowercase hex SHA-1 of the relative path, 40
                     // characters. It is a legal key name for any path, even one with backslashes
                     // or "*", and the same rel always maps to the same backup.
@@ -342,13 +358,19 @@ public static class CtxMenu
                 note = regs.Count > 1 ? $"该扩展挂在 {regs.Count} 处, 已全部屏蔽" : "";
                 return true;
             }
+            using (var bl = hkcu.OpenSubKey(BlockedKey, true)) bl?.DeleteValue(it.Clsid, false);
             foreach (string rel in regs)
             {
                 string bk = BackupRoot + "\\" + Hash(rel);
                 string orig = "\x01NOTEXIST";
                 // With no backup key, orig stays the sentinel, and re-enabling deletes the
-                // user-level key.
-                using (var b = hkcu.OpenSubKey(bk)) orig = b?.GetValue("orig") as string ?? "\x01NOTEXIST";
+                // user-level key; a registration named by the CLSID was blocked through the Blocked
+                // list instead, and its user-level key, if any, is the user's own.
+                using (var b = hkcu.OpenSubKey(bk))
+                {
+                    if (b is null && NamedByClsid(rel)) continue;
+                    orig = b?.GetValue("orig") as string ?? "\x01NOTEXIST";
+                }
                 if (orig == "\x01NOTEXIST")
                     hkcu.DeleteSubKeyTree(@"Software\Classes\" + rel, false);
                 else
@@ -375,7 +397,8 @@ public static class CtxMenu
         {
             // 处理程序名本身就是该 CLSID 时不必读值
             if (name.Equals(want, StringComparison.OrdinalIgnoreCase)) return true;
-            string v = (hs.OpenSubKey(name)?.GetValue(null) as string)?.Trim() ?? "";
+            string v;
+            using (var hk = hs.OpenSubKey(name)) v = (hk?.GetValue(null) as string)?.Trim() ?? "";
             // 已被我们写成空白的登记处, 按备份里的原值认, 打开时才还原得到
             if (v.Length == 0) using (var b = Registry.CurrentUser.OpenSubKey(BackupRoot + "\\" + Hash(rel))) v = (b?.GetValue("orig") as string)?.Trim() ?? "";
             return v.Equals(want, StringComparison.OrdinalIgnoreCase);

@@ -353,8 +353,8 @@ public sealed class CtxMenuForm : Form
             {
                 var it = c.Tag as CtxItem;
                 // An empty query matches everything. Controls whose Tag is not a CtxItem, such as
-                // the "nothing found" label, are always hidden.
-                var hit = it != null && (key.Length == 0 ||
+                // the "nothing found" label, are always shown.
+                var hit = it == null || (key.Length == 0 ||
                           it.Display.Contains(key, StringComparison.OrdinalIgnoreCase) ||
                           it.Owner.Contains(key, StringComparison.OrdinalIgnoreCase));
                 c.Visible = hit;

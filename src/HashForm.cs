@@ -9,7 +9,7 @@ public sealed class HashForm : Form
 {
     readonly TextBox _path = new(), _md5 = new(), _sha1 = new(), _sha256 = new(), _paste = new();
     readonly Label _match = new();
-    readonly FlatButton _calc = new();
+    readonly FlatButton _calc = new(), _browse;
 
     public HashForm(string? initialFile = null)
     {
@@ -25,13 +25,13 @@ public sealed class HashForm : Form
         Controls.Add(new Label { Text = "文件", Left = m, Top = y + 3, Width = labelW });
         _path.Left = m + labelW; _path.Top = y; _path.Width = w - 88;
         Controls.Add(_path);
-        var browse = new FlatButton { Text = "浏览...", Left = m + labelW + w - 84, Top = y - 1, Width = 84, Height = 28, Kind = BtnKind.Secondary };
-        browse.Click += (_, _) =>
+        _browse = new FlatButton { Text = "浏览...", Left = m + labelW + w - 84, Top = y - 1, Width = 84, Height = 28, Kind = BtnKind.Secondary };
+        _browse.Click += (_, _) =>
         {
             using var d = new OpenFileDialog { Title = "选择文件" };
             if (d.ShowDialog(this) == DialogResult.OK) { _path.Text = d.FileName; _ = ComputeAsync(); }
         };
-        Controls.Add(browse);
+        Controls.Add(_browse);
 
         y += 34;
         _calc.Text = "计算"; _calc.Left = m + labelW; _calc.Top = y; _calc.Width = 92; _calc.Height = 30; _calc.Kind = BtnKind.Primary;
@@ -93,9 +93,9 @@ public sealed class HashForm : Form
         // Surrounding quotes are stripped so a path copied as "C:\x y.txt" still resolves.
         string p = _path.Text.Trim().Trim('"');
         if (!File.Exists(p)) { MessageBox.Show(this, "文件不存在。", "提示"); return; }
-        // The button stays disabled until the finally block, which blocks a second overlapping run
-        // from the button.
-        _calc.Enabled = false;
+        // Both buttons stay disabled until the finally block, which blocks a second overlapping run
+        // from the compute button or from picking another file.
+        _calc.Enabled = _browse.Enabled = false;
         _match.Text = "计算中..."; _match.ForeColor = Theme.Sub;
         try
         {
@@ -106,7 +106,7 @@ public sealed class HashForm : Form
             _match.Text = ""; DoCompare();
         }
         catch (Exception ex) { _match.Text = "失败: " + ex.Message; _match.ForeColor = Color.Firebrick; }
-        finally { _calc.Enabled = true; }
+        finally { _calc.Enabled = _browse.Enabled = true; }
     }
 
     void DoCompare()

@@ -285,6 +285,8 @@ public sealed class MainForm : Form
     private void RebuildPath()
     {
         _pathHost.SuspendLayout();
+        // 旧的面包屑按钮和分隔符要释放, 光 Clear 会留着它们的窗口句柄
+        foreach (var c in _pathHost.Controls.Cast<Control>().ToList()) c.Dispose();
         _pathHost.Controls.Clear();
         _btnBack.Enabled = _back.Count > 0;
         _btnFwd.Enabled = _fwd.Count > 0;
@@ -628,6 +630,8 @@ public sealed class MainForm : Form
 
     private void Go(int delta)
     {
+        // 任务进行中 NavigateTo 不动, 历史也不能动
+        if (_busy) return;
         if (delta < 0 && _back.Count > 0)
         {
             // The current path is moved to the opposite stack before navigating. NavigateTo is
@@ -693,7 +697,10 @@ public sealed class MainForm : Form
         SetBusy(false);
 
         string local = Path.Combine(viewDir, entryPath.Replace('/', '\\'));
-        if (!res.Ok || !File.Exists(local)) { _status.Text = "取出文件失败。"; return; }
+        // 条目名带 .. 或是绝对路径时会指到临时目录外面, 那里的文件不打开也不删
+        bool inside = Path.GetFullPath(Path.Combine(viewDir, entryPath))
+            .StartsWith(Path.GetFullPath(viewDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        if (!res.Ok || !inside || !File.Exists(local)) { _status.Text = "取出文件失败。"; return; }
 
         // 记下取出时的修改时间, 程序退出后比较判断文件有没有被改过
         DateTime before = File.GetLastWriteTimeUtc(local);
@@ -1254,7 +1261,7 @@ public sealed class MainForm : Form
     private async Task ApplyUpdateAsync(UpdateInfo info)
     {
         string file = "", err = "";
-        var pf = new ProgressForm("正在下载更新 v" + info.Version + " ...");
+        using var pf = new ProgressForm("正在下载更新 v" + info.Version + " ...");
         var ctl = new JobController();
         pf.Controller = ctl;
         pf.Shown += async (_, _) =>

@@ -116,7 +116,8 @@ internal static class Program
             {
                 var form = new MainForm(agg);
                 // Paths that arrive after the window opened are marshalled onto the UI thread;
-                // before the handle exists BeginInvoke would throw, so such arrivals are dropped.
+                // before the handle exists BeginInvoke would throw, so such arrivals wait in the
+                // late queue and join when the handle is created.
                 SingleInstance.LateArrival += p =>
                 {
                     try
@@ -126,6 +127,7 @@ internal static class Program
                     }
                     catch { }
                 };
+                form.HandleCreated += (_, _) => form.AddPending(SingleInstance.DrainLate(0));
                 Application.Run(form);
                 return;
             }
@@ -226,8 +228,8 @@ internal static class Program
         string baseName = paths.Count > 1
             ? new DirectoryInfo(parent).Name  // several items: named after the first one's parent folder
             : (Directory.Exists(first) ? new DirectoryInfo(first).Name : Path.GetFileNameWithoutExtension(first));
-        // A drive root such as C:\ can yield an empty name, so a fixed fallback is used.
-        if (string.IsNullOrEmpty(baseName)) baseName = "archive";
+        // A drive root such as C:\ names itself by its path ("C:\"), so a fixed fallback is used.
+        if (string.IsNullOrEmpty(baseName) || Path.IsPathRooted(baseName)) baseName = "archive";
 
         string output = Path.Combine(parent, baseName + ".zip");
         // Null means the user cancelled at the conflict prompt, and the batch is skipped.

@@ -199,7 +199,8 @@ public sealed class FlatButton : Control, IButtonControl
 
             // 右侧 cap
             if (_cap != null && _cap.Length > 0)
-                TextRenderer.DrawText(g, _cap, new Font(Font.FontFamily, Font.Size - 1.5f), new Rectangle(Width - 44, 0, 36, Height), Theme.Light, tRight);
+                using (var capFont = new Font(Font.FontFamily, Font.Size - 1.5f))
+                    TextRenderer.DrawText(g, _cap, capFont, new Rectangle(Width - 44, 0, 36, Height), Theme.Light, tRight);
 
             // 底部进度条
             if (_barv >= 0)

@@ -27,7 +27,7 @@ public static class Updater
         get
         {
             var v = Assembly.GetExecutingAssembly().GetName().Version;
-            return v == null ? "0.0" : $"{v.Major}.{v.Minor}";
+            return v == null ? "0.0" : $"{v.Major}.{v.Minor}.{v.Build}";
         }
     }
 
@@ -83,11 +83,15 @@ public static class Updater
         return dest;
     }
 
-    /// <summary>静默安装 (/S) 并退出本进程, 让安装器覆盖程序文件。</summary>
+    /// <summary>静默安装 (/S) 并退出本进程, 让安装器覆盖程序文件。安装器起不来就告诉用户, 不退出。</summary>
     public static void LaunchAndExit(string setupPath)
     {
         try { Process.Start(new ProcessStartInfo(setupPath, "/S") { UseShellExecute = true }); }
-        catch { /* 启动安装失败不打扰用户 */ }
+        catch (Exception ex)
+        {
+            MessageBox.Show("启动安装程序失败: " + ex.Message, "七亿压缩", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         Application.Exit(); // 退出, 避免文件锁妨碍安装器覆盖
     }
 }

@@ -38,6 +38,26 @@ public class MainWindowTests
     });
 
     [Fact]
+    public void ViewedEntryNamedOutsideTheTempFolderIsNeitherOpenedNorDeleted() => Sandbox.OnUi(() =>
+    {
+        string dir = Sandbox.TempDir(), name = Path.GetFileName(dir) + ".txt", zip = Path.Combine(dir, "up.zip");
+        string outside = Sandbox.Write(Path.Combine(Path.GetTempPath(), "7eZip", name), "mine");   // beside the view folder
+        Sandbox.Write(Path.Combine(dir, "sub", "x"), "");
+        Sandbox.Write(Path.Combine(dir, name), "theirs");
+        var psi = new System.Diagnostics.ProcessStartInfo(SevenZipEngine.EnginePath) { WorkingDirectory = Path.Combine(dir, "sub"), UseShellExecute = false };
+        foreach (var a in new[] { "a", "-spf", zip, "../" + name }) psi.ArgumentList.Add(a);   // stored as ../name
+        using (var p = System.Diagnostics.Process.Start(psi)!) p.WaitForExit();
+        using var f = new MainForm(null);
+        f.Show();
+        Sandbox.Pump((Task)Sandbox.Call(f, "OpenArchiveAsync", zip)!);
+        var ent = (ArchiveEntry)Sandbox.Field<ListView>(f, "_list").Items.Cast<ListViewItem>().Single().Tag;
+        Sandbox.Pump((Task)Sandbox.Call(f, "ViewArchiveEntryAsync", ent)!);
+        Assert.Equal("取出文件失败。", Sandbox.Field<Label>(f, "_status").Text);
+        Assert.Equal("mine", File.ReadAllText(outside));
+        File.Delete(outside);
+    });
+
+    [Fact]
     public void WindowBoundsAreSavedOnCloseAndRestored() => Sandbox.OnUi(() =>
     {
         var f = new MainForm(null);

@@ -146,6 +146,26 @@ public class ShellTests
     }
 
     [Fact]
+    public void HandlerNamedByItsClsidIsOnUntilBlockedAndKeepsItsKey()
+    {
+        const string clsid = "{cccccccc-1111-2222-3333-444444444444}";   // Mono keeps key names in lower case
+        const string rel = @"Software\Classes\Directory\shellex\ContextMenuHandlers\" + clsid;
+        const string blocked = @"Software\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked";
+        using (Registry.CurrentUser.CreateSubKey(rel)) { }   // registered by its key name, with no default value
+        var it = CtxMenu.Manageable().Single(i => i.Clsid == clsid);
+        Assert.True(it.Enabled);
+
+        Assert.True(CtxMenu.SetEnabled(it, false, out _));
+        Assert.NotNull(Value(Registry.CurrentUser, blocked, clsid));   // a blank default would not stop the shell
+        Assert.False(CtxMenu.Find(it.Sig)!.Enabled);
+        Assert.True(CtxMenu.SetEnabled(it, true, out _));
+        Assert.Null(Value(Registry.CurrentUser, blocked, clsid));
+        Assert.True(CtxMenu.Find(it.Sig)!.Enabled);
+        using var k = Registry.CurrentUser.OpenSubKey(rel);
+        Assert.NotNull(k);   // the user's own registration stays
+    }
+
+    [Fact]
     public void HandlerOnTwoPlacesSwitchesAllRowsAndSurvivesASecondBlock() => Sandbox.OnUi(() =>
     {
         const string clsid = "{BBBBBBBB-1111-2222-3333-444444444444}";
