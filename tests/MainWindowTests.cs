@@ -38,23 +38,32 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void ViewedEntryNamedOutsideTheTempFolderIsNeitherOpenedNorDeleted() => Sandbox.OnUi(() =>
+    public void ViewedEntryUsesTheArchivePasswordAndStaysInTheTempFolder() => Sandbox.OnUi(() =>
     {
-        string dir = Sandbox.TempDir(), name = Path.GetFileName(dir) + ".txt", zip = Path.Combine(dir, "up.zip");
+        string dir = Sandbox.TempDir(), name = Path.GetFileName(dir) + ".txt", zip = Path.Combine(dir, "up.zip"), he = Path.Combine(dir, "he.7z");
         string outside = Sandbox.Write(Path.Combine(Path.GetTempPath(), "7eZip", name), "mine");   // beside the view folder
-        Sandbox.Write(Path.Combine(dir, "sub", "x"), "");
+        Sandbox.Write(Path.Combine(dir, "sub", "x"), "x");
         Sandbox.Write(Path.Combine(dir, name), "theirs");
         var psi = new System.Diagnostics.ProcessStartInfo(SevenZipEngine.EnginePath) { WorkingDirectory = Path.Combine(dir, "sub"), UseShellExecute = false };
         foreach (var a in new[] { "a", "-spf", zip, "../" + name }) psi.ArgumentList.Add(a);   // stored as ../name
         using (var p = System.Diagnostics.Process.Start(psi)!) p.WaitForExit();
         using var f = new MainForm(null);
         f.Show();
+        var status = Sandbox.Field<Label>(f, "_status");
         Sandbox.Pump((Task)Sandbox.Call(f, "OpenArchiveAsync", zip)!);
         var ent = (ArchiveEntry)Sandbox.Field<ListView>(f, "_list").Items.Cast<ListViewItem>().Single().Tag;
         Sandbox.Pump((Task)Sandbox.Call(f, "ViewArchiveEntryAsync", ent)!);
-        Assert.Equal("取出文件失败。", Sandbox.Field<Label>(f, "_status").Text);
+        Assert.Equal("取出文件失败。", status.Text);
         Assert.Equal("mine", File.ReadAllText(outside));
         File.Delete(outside);
+
+        // an archive with hidden names, opened with its password
+        Assert.True(Sandbox.Pump(SevenZipEngine.CompressAsync(new List<string> { Path.Combine(dir, "sub") }, he,
+            new CompressOptions { Format = ArchiveFormat.SevenZip, Password = "pw", EncryptNames = true })).Ok);
+        foreach (var (field, value) in new[] { ("_archivePath", he), ("_pwd", "pw") })
+            typeof(MainForm).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(f, value);
+        Sandbox.Pump((Task)Sandbox.Call(f, "ViewArchiveEntryAsync", new ArchiveEntry { Path = "sub/x" })!);
+        Assert.NotEqual("取出文件失败。", status.Text);
     });
 
     [Fact]
