@@ -127,7 +127,7 @@ public static class CtxMenu
     {
         using var sx = classes.OpenSubKey(host + @"\shellex\ContextMenuHandlers");
         if (sx is null) return;
-        var machBlocked = BlockedClsids();
+        var blocked = BlockedClsids();
         foreach (string name in sx.GetSubKeyNames())
         {
             using var k = sx.OpenSubKey(name);
@@ -172,7 +172,7 @@ public static class CtxMenu
             {
                 Host = host, HostLabel = label, Kind = "shellex", SubName = name,
                 RelPath = host + @"\shellex\ContextMenuHandlers\" + name,
-                Display = display, Owner = owner, OwnerPath = ownerPath, Machine = machine, Clsid = clsid, Enabled = !machBlocked.Contains(clsid.ToUpperInvariant()) && !userBlank,
+                Display = display, Owner = owner, OwnerPath = ownerPath, Machine = machine, Clsid = clsid, Enabled = !blocked.Contains(clsid.ToUpperInvariant()) && !userBlank,
                 IsOurs = ours,
                 IsSystem = IsSystemExe(ownerPath) || ownerPath.Length == 0 && owner.Length == 0,
             });
@@ -241,12 +241,12 @@ public static class CtxMenu
         // child's argument list short.
         var todo = items.Where(i => i.Kind == "shellex" && !i.IsOurs && i.Clsid.StartsWith("{") && !KnownCtxNames.ContainsKey(i.Clsid)).ToList();
         if (todo.Count == 0) return;
-        string aStr, aDir;
+        string probeFile, probeDir;
         try
         {
-            aStr = Path.GetTempFileName();
-            aDir = Path.Combine(Path.GetTempPath(), "7eZipCtxProbe");
-            Directory.CreateDirectory(aDir);
+            probeFile = Path.GetTempFileName();
+            probeDir = Path.Combine(Path.GetTempPath(), "7eZipCtxProbe");
+            Directory.CreateDirectory(probeDir);
         }
         catch { return; }
         try
@@ -258,7 +258,7 @@ public static class CtxMenu
                 // Folder-type hosts only run their handlers on a directory, so those are given the
                 // temp directory and the rest get the temp file.
                 bool isDir = it.Host == "Directory" || it.Host == "Folder" || it.Host == "Directory\\Background" || it.Host == "Drive";
-                psi.ArgumentList.Add(it.Clsid + "|" + (isDir ? aDir : aStr));
+                psi.ArgumentList.Add(it.Clsid + "|" + (isDir ? probeDir : probeFile));
             }
             using var ps = Process.Start(psi);
             if (ps is null) return;
@@ -281,7 +281,7 @@ public static class CtxMenu
                 if (byClsid.TryGetValue(it.Clsid, out string? nm) && nm.Length > 0) it.Display = nm;
         }
         catch { }
-        finally { try { File.Delete(aStr); } catch { } }
+        finally { try { File.Delete(probeFile); } catch { } }
     }
 
     // ---------- 开关 ----------

@@ -308,10 +308,10 @@ public sealed class CtxMenuForm : Form
     private static bool ShouldClean(CtxItem it)
     {
         if (it.IsOurs) return false;
-        var longKey = it.SubName.Trim();
-        if (NeverClose.Contains(longKey) || NeverClose.Contains(it.Clsid)) return false;
+        var name = it.SubName.Trim();
+        if (NeverClose.Contains(name) || NeverClose.Contains(it.Clsid)) return false;
         if (!it.IsSystem) return true;
-        return SystemClutter.Contains(longKey) || SystemClutter.Contains(it.Clsid);
+        return SystemClutter.Contains(name) || SystemClutter.Contains(it.Clsid);
     }
 
     private void Clean()

@@ -218,9 +218,9 @@ public sealed class MainForm : Form
         _moreMenu.Items.Add(Mi("刷新",          Glyph.Update, Theme.G_Amber,
             () => NavigateTo(_browsePath, push: false)));  // 刷新排在菜单最末
 
-        static ToolStripMenuItem Mi(string text, Glyph g, Color e, Action act)
+        static ToolStripMenuItem Mi(string text, Glyph g, Color tint, Action act)
         {
-            var it = new ToolStripMenuItem(text) { Image = Ui.GlyphImage(g, e, 20, true), ImageScaling = ToolStripItemImageScaling.None };
+            var it = new ToolStripMenuItem(text) { Image = Ui.GlyphImage(g, tint, 20, true), ImageScaling = ToolStripItemImageScaling.None };
             it.Click += (_, _) => act();
             return it;
         }
@@ -461,9 +461,9 @@ public sealed class MainForm : Form
             }
         };
 
-        ToolStripMenuItem LM(string text, Glyph g, Color e, Action act)
+        ToolStripMenuItem LM(string text, Glyph g, Color tint, Action act)
         {
-            var it = new ToolStripMenuItem(text) { Image = Ui.GlyphImage(g, e, 20, true), ImageScaling = ToolStripItemImageScaling.None };
+            var it = new ToolStripMenuItem(text) { Image = Ui.GlyphImage(g, tint, 20, true), ImageScaling = ToolStripItemImageScaling.None };
             it.Click += (_, _) => act();
             return it;
         }

@@ -29,10 +29,10 @@ public sealed class OverwriteDialog : Form
             Left = 16, Top = 16, Width = 398, Height = 22, Font = new Font("Microsoft YaHei UI", 10f),
         });
 
-        var btnSmart = Mk("覆盖所有", 1, 16,  52);
-        var btnSkip  = Mk("跳过已存在", 2, 154, 52);
-        var btnRn    = Mk("自动重命名", 3, 292, 52);
-        Controls.Add(btnSmart); Controls.Add(btnSkip); Controls.Add(btnRn);
+        var btnOverwrite = ModeButton("覆盖所有", 1, 16,  52);
+        var btnSkip      = ModeButton("跳过已存在", 2, 154, 52);
+        var btnRename    = ModeButton("自动重命名", 3, 292, 52);
+        Controls.Add(btnOverwrite); Controls.Add(btnSkip); Controls.Add(btnRename);
 
         // Remember is only saved by Ask, and only when a mode button closed the dialog with OK.
         var chk = new CheckBox { Text = "记住我的选择(可在「设置」里改)", Left = 16, Top = 96, Width = 398 };
@@ -44,7 +44,7 @@ public sealed class OverwriteDialog : Form
         ApplyTheme();
     }
 
-    FlatButton Mk(string text, int mode, int left, int top)
+    FlatButton ModeButton(string text, int mode, int left, int top)
     {
         var b = new FlatButton { Text = text, Left = left, Top = top, Width = 132, Height = 34, Kind = BtnKind.Secondary };
         // Each button stores its own mode before closing with OK, so Ask can read Mode after the

@@ -14,9 +14,9 @@ internal static class PasswordPrompt
         f.Controls.Add(new Label { Text = label, Left = 16, Top = 16, Width = 342, Height = 36, ForeColor = Theme.Sub, BackColor = Color.Transparent });
         var tb = new TextBox { Left = 16, Top = 56, Width = 342, UseSystemPasswordChar = true, BackColor = Theme.InputBg, ForeColor = Theme.Text };
         var ok = new FlatButton { Text = "确定", Left = 186, Top = 96, Width = 84, Height = 32, Kind = BtnKind.Primary, DialogResult = DialogResult.OK };
-        var ng = new FlatButton { Text = "取消", Left = 276, Top = 96, Width = 84, Height = 32, Kind = BtnKind.Secondary, DialogResult = DialogResult.Cancel };
-        f.Controls.Add(tb); f.Controls.Add(ok); f.Controls.Add(ng);
-        f.AcceptButton = ok; f.CancelButton = ng;
+        var cancel = new FlatButton { Text = "取消", Left = 276, Top = 96, Width = 84, Height = 32, Kind = BtnKind.Secondary, DialogResult = DialogResult.Cancel };
+        f.Controls.Add(tb); f.Controls.Add(ok); f.Controls.Add(cancel);
+        f.AcceptButton = ok; f.CancelButton = cancel;
         // Focus is set on Shown because the text box cannot take focus before the form is visible.
         f.Shown += (_, _) => tb.Focus();
         // Returns null on cancel; OK with an empty box returns "", which callers must also treat

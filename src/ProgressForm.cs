@@ -82,7 +82,7 @@ public sealed class ProgressForm : Form
         Controls.AddRange(new Control[] { _title, _bar, _line1, _line2, _btnPause, _btnCancel });
         AcceptButton = _btnCancel;
         _ui.Interval = 250;
-        _ui.Tick += (_, _) => Refresh_();
+        _ui.Tick += (_, _) => RefreshLines();
         _ui.Start();
         _line1.Text = "0%";
     }
@@ -131,7 +131,7 @@ public sealed class ProgressForm : Form
         _lastMs = now;
     }
 
-    private void Refresh_()
+    private void RefreshLines()
     {
         if (IsDisposed || _finished) return;
         TimeSpan el = _sw.Elapsed;
