@@ -167,7 +167,7 @@ public static class CtxMenu
                 userBlank = hk is not null && hk.GetValue(null) is string ub && ub.Length == 0;
             // Our handler is also recognised by its fixed CLSID, in case it is registered under a
             // name that contains neither marker.
-            bool ours = IsOursName(name) || clsid.Equals("{7E9B2A61-5C4D-4E8F-B3A0-9D2E1F5C8A7B}", StringComparison.OrdinalIgnoreCase);
+            bool ours = IsOursName(name) || clsid.Equals(ShellMenu.HandlerClsid, StringComparison.OrdinalIgnoreCase);
             items.Add(new CtxItem
             {
                 Host = host, HostLabel = label, Kind = "shellex", SubName = name,
@@ -494,7 +494,7 @@ public static class CtxMenu
     {
         try
         {
-            var sb = new System.Text.StringBuilder(512);
+            var sb = new StringBuilder(512);
             // SHLoadIndirectString returns 0 (S_OK) on success. The buffer holds 512 characters.
             if (SHLoadIndirectString(s, sb, (uint)sb.Capacity, 0) == 0) return sb.ToString();
         }
@@ -510,7 +510,7 @@ public static class CtxMenu
         // The system count leaves out our own items, so it matches the items that are listed.
         int oursN = all.Count(i => i.IsOurs); int sysN = all.Count(i => !i.IsOurs && i.IsSystem);
         var items = all.Where(i => !i.IsOurs).ToList();
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.AppendLine($"# 右键项 {items.Count} 项 (Windows 自带 {sysN} 项标【系统】; 我们自己的 {oursN} 项已过滤)");
         foreach (var g in items.GroupBy(i => i.HostLabel).OrderBy(g => g.Key))
         {
@@ -527,7 +527,7 @@ public static class CtxMenu
     public static string ListForScript()
     {
         // sig \t on/off \t 位置 \t 显示名 \t 属主
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (var i in Manageable().OrderBy(i => i.HostLabel).ThenBy(i => i.IsSystem).ThenBy(i => i.Display))
             sb.AppendLine($"{i.Sig}\t{(i.Enabled ? "on" : "off")}\t{(i.IsSystem ? "系统·" : "")}{i.HostLabel}\t{i.Display}\t{i.Owner}");
         return sb.ToString();

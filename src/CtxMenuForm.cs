@@ -188,7 +188,7 @@ public sealed class CtxMenuForm : Form
 
         var icon = new Label
         {
-            Left = 10, Top = 10, Width = 26, Height = 26, TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+            Left = 10, Top = 10, Width = 26, Height = 26, TextAlign = ContentAlignment.MiddleCenter,
             BackColor = ColorFor(it.Owner + it.Display), ForeColor = Color.White,
             Text = First(it.Owner.Length > 0 ? it.Owner : it.Display),
             Font = new Font("Microsoft YaHei UI", 8f, FontStyle.Bold),
@@ -368,7 +368,7 @@ public sealed class CtxMenuForm : Form
     private void UpdateStatus(string? extra = null)
     {
         // Counts cover all rows, whether or not they are filtered out.
-        int off = _rows.Count(r => !r.Item2.Enabled);
+        int off = _rows.Count(r => !r.Item.Enabled);
         var text = $"共 {_rows.Count} 项 · 已关闭 {off} 项";
         if (_dirty) text += " · 改完点右边「重启资源管理器」生效";
         if (!string.IsNullOrEmpty(extra)) text += "  ·  " + extra;

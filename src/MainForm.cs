@@ -484,7 +484,7 @@ public sealed class MainForm : Form
         {
             var p = SelectedPath();
             if (p == null) return;
-            try { System.Windows.Forms.Clipboard.SetText(p); _status.Text = "已复制路径。"; }
+            try { Clipboard.SetText(p); _status.Text = "已复制路径。"; }
             catch { /* 剪贴板被占用时忽略 */ }
         }));
         _list.ContextMenuStrip = _listMenu;

@@ -183,7 +183,7 @@ public sealed class ProgressForm : Form
         while (!done.IsSet)
         {
             Application.DoEvents();
-            System.Threading.Thread.Sleep(50);
+            Thread.Sleep(50);
         }
     }
 

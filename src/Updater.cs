@@ -64,14 +64,14 @@ public static class Updater
     /// <summary>流式下载到临时目录, 进度回调 0-100; isCancelled 返 true 时中止。</summary>
     public static async Task<string> DownloadAsync(string url, IProgress<(int pct, long read)>? prog = null, Func<bool>? isCancelled = null)
     {
-        var name = System.IO.Path.GetFileName(new Uri(url).AbsolutePath);
+        var name = Path.GetFileName(new Uri(url).AbsolutePath);
         if (name.Length == 0) name = "selneRo-setup.exe";
-        var dest = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "七亿压缩更新_" + name);
+        var dest = Path.Combine(Path.GetTempPath(), "七亿压缩更新_" + name);
         using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? -1L;
         using var s = await resp.Content.ReadAsStreamAsync();
-        using var f = System.IO.File.Create(dest);
+        using var f = File.Create(dest);
         var buf = new byte[65536]; long read = 0; int n;
         while ((n = await s.ReadAsync(buf)) > 0)
         {
