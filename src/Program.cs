@@ -209,7 +209,7 @@ internal static class Program
         while (true)
         {
             CompressOneBatch(list);
-            var more = SingleInstance.DrainLate(600).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
+            var more = SingleInstance.DrainLate(600, stop: true).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
             if (more.Count == 0) break;
             list = more;
         }
@@ -250,7 +250,7 @@ internal static class Program
             yield return p;
         while (true)
         {
-            var more = SingleInstance.DrainLate(500);
+            var more = SingleInstance.DrainLate(500, stop: true);
             if (more.Count == 0) break;
             foreach (var p in more.Where(p => File.Exists(p) || Directory.Exists(p)))
                 yield return p;
@@ -299,7 +299,7 @@ internal static class Program
                 prog.Finish($"已粉碎 {n} 项", true, true);
                 Application.DoEvents();
             }
-            paths = SingleInstance.DrainLate(500).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
+            paths = SingleInstance.DrainLate(500, stop: true).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
         }
     }
 }

@@ -23,6 +23,8 @@ public static class SingleInstance
     private static FileStream? _lock;
     private static NamedPipeServerStream? _server;
     private static bool _retired;
+    private static Thread? _serving;
+    private static int _reading;   // 已连上、还没读完的连接
 
     // 这些模式开了窗口就不再读迟到的路径: 收集完就让出锁和管道, 之后再起的进程自己开窗口
     private static readonly CliMode[] NoLatePaths = { CliMode.Open, CliMode.ExtractTo, CliMode.OfferDefault };
@@ -43,7 +45,7 @@ public static class SingleInstance
         }
 
         lock (Gate) { _collecting = true; _lastArrival = DateTime.UtcNow; }
-        new Thread(() => Serve(name)) { IsBackground = true }.Start();
+        (_serving = new Thread(() => Serve(name)) { IsBackground = true }).Start();
         // 收集: 最后一个到达后安静 800 ms 即结束, 最多 3 s
         var start = DateTime.UtcNow;
         while (true)
@@ -63,14 +65,26 @@ public static class SingleInstance
         }
     }
 
-    /// <summary>等最多 ms 毫秒, 取走迟到的路径; 没有就是空表。</summary>
-    public static List<string> DrainLate(int ms)
+    /// <summary>
+    /// 等最多 ms 毫秒, 取走迟到的路径; 没有就是空表。stop: 没等到就此停收 (停管道放锁), 之后再起的进程自己干;
+    /// 停下前已连上的连接读完, 它们递来的路径一并取走。
+    /// </summary>
+    public static List<string> DrainLate(int ms, bool stop = false)
     {
         var res = new List<string>();
-        if (!LateSignal.Wait(ms)) return res;
-        // 同一批的其它路径通常紧跟着到, 稍等一下一起拿
-        Thread.Sleep(150);
-        while (LateSignal.Wait(0)) { }
+        if (!LateSignal.Wait(ms))
+        {
+            if (!stop) return res;
+            Retire();
+            _serving?.Join(2000);
+            while (Volatile.Read(ref _reading) > 0) Thread.Sleep(20);
+        }
+        else
+        {
+            // 同一批的其它路径通常紧跟着到, 稍等一下一起拿
+            Thread.Sleep(150);
+            while (LateSignal.Wait(0)) { }
+        }
         while (Late.TryDequeue(out var p)) res.Add(p);
         return res;
     }
@@ -125,8 +139,7 @@ public static class SingleInstance
     /// <summary>先停管道再放锁: 新进程连不上也抢不到锁时会等着重试。</summary>
     private static void Retire()
     {
-        _retired = true;
-        try { _server?.Dispose(); } catch { }
+        lock (Gate) { _retired = true; try { _server?.Dispose(); } catch { } }
         try { _lock?.Dispose(); _lock = null; } catch { }
     }
 
@@ -139,6 +152,7 @@ public static class SingleInstance
             {
                 lock (Gate) { if (_retired) return; _server = server = new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances); }
                 server.WaitForConnection();
+                Interlocked.Increment(ref _reading);
             }
             catch { if (_retired) return; Thread.Sleep(100); continue; }
             Task.Run(() =>
@@ -154,6 +168,7 @@ public static class SingleInstance
                     }
                 }
                 catch { }
+                finally { Interlocked.Decrement(ref _reading); }
             });
         }
     }

@@ -32,6 +32,17 @@ public class ExplorerVerbTests
     }
 
     [Fact]
+    public void APathHandedOverAfterTheLastBatchIsNotLost()
+    {
+        string a = Sandbox.Write(Path.Combine(_dir, "a.txt"), "a"), late = Sandbox.Write(Path.Combine(_dir, "late.txt"), "late");
+        // this process is the first start: it collects, compresses, finds no late path and then lives on
+        Sandbox.OnUi(() => Sandbox.Call(typeof(Program), "RunMain", (object)new[] { "--quick", a }));
+        Assert.Equal(new[] { "a.txt" }, Names(Path.Combine(_dir, "a.zip")));
+        RunTogether(new[] { "--quick", late });
+        Assert.Equal(new[] { "late.txt" }, Names(Path.Combine(_dir, "late.zip")));
+    }
+
+    [Fact]
     public void AnArchiveOpenedAfterTheFirstWindowGetsItsOwn()
     {
         string a = Path.Combine(_dir, "a.zip"), b = Path.Combine(_dir, "b.7z");
