@@ -145,16 +145,19 @@ public static class SingleInstance
 
     private static void Serve(string name)
     {
+        NamedPipeServerStream? next = null;
         while (true)
         {
             NamedPipeServerStream server;
             try
             {
-                lock (Gate) { if (_retired) return; _server = server = new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances); }
+                lock (Gate) { if (_retired) return; _server = server = next ?? new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances); next = null; }
                 server.WaitForConnection();
                 Interlocked.Increment(ref _reading);
             }
             catch { if (_retired) return; Thread.Sleep(100); continue; }
+            // 先开下一个实例再把连上的交给读线程: Mono 下最后一个实例关掉监听就关了, 排队的连接会丢
+            try { lock (Gate) if (!_retired) _server = next = new NamedPipeServerStream(name, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances); } catch { }
             Task.Run(() =>
             {
                 try

@@ -1,3 +1,5 @@
+using System.IO.Pipes;
+
 namespace ZipClean.Tests;
 
 /// <summary>Explorer starts one process per selected item; these start the program the same way.</summary>
@@ -40,6 +42,38 @@ public class ExplorerVerbTests
         Assert.Equal(new[] { "a.txt" }, Names(Path.Combine(_dir, "a.zip")));
         RunTogether(new[] { "--quick", late });
         Assert.Equal(new[] { "late.txt" }, Names(Path.Combine(_dir, "late.zip")));
+    }
+
+    [Fact]
+    public void APathQueuedWhileTheOnlyConnectionIsReadIsNotLost()
+    {
+        // a domain of its own gives SingleInstance fresh statics, whatever the other tests left in them
+        var domain = AppDomain.CreateDomain("collect", null, AppDomain.CurrentDomain.SetupInformation);
+        try { domain.DoCallBack(CollectWhileTheNextInstanceIsHeldBack); Assert.Equal("a|b", domain.GetData("paths")); }
+        finally { AppDomain.Unload(domain); }
+    }
+
+    static void CollectWhileTheNextInstanceIsHeldBack()
+    {
+        string name = "7eZip-ExtractSmart-" + Environment.UserName;
+        var collecting = Task.Run(() => SingleInstance.Collect(new CliRequest { Mode = CliMode.ExtractSmart, Paths = { "a" } })!);
+        var gate = typeof(SingleInstance).GetField("Gate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        using var first = new NamedPipeClientStream(".", name, PipeDirection.Out);
+        first.Connect(5000);
+        // the serve loop is held back before its next pipe instance while a second start queues its path and the first connection ends
+        lock (gate)
+        {
+            using (var second = new NamedPipeClientStream(".", name, PipeDirection.Out))
+            {
+                second.Connect(5000);
+                using var w = new StreamWriter(second);
+                w.WriteLine("b");
+            }
+            first.Dispose();
+            Thread.Sleep(500);
+        }
+        var paths = collecting.Result.Paths.Concat(SingleInstance.DrainLate(1000, stop: true));
+        AppDomain.CurrentDomain.SetData("paths", string.Join("|", paths));
     }
 
     [Fact]
